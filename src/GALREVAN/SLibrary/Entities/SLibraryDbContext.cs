@@ -1,0 +1,101 @@
+using System.Linq.Expressions;
+using GALREVAN.SLibrary.Entities.CirculationPolicy;
+using Microsoft.EntityFrameworkCore;
+
+namespace GALREVAN.SLibrary.Entities;
+
+/// <summary>The program's one database: its own tables and those of the stand-ins that keep data.</summary>
+public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : DbContext(options)
+{
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<CirculationPolicyEntity>();
+    }
+}
+
+/// <summary>A row that belongs to one application.</summary>
+public interface ITenantEntity
+{
+    Guid Id { get; set; }
+    Guid ApplicationId { get; set; }
+}
+
+/// <summary>A row that records who made it and who changed it last.</summary>
+public interface IAuditedEntity
+{
+    Guid? CreatedBy { get; set; }
+    DateTime CreatedAt { get; set; }
+    Guid? UpdatedBy { get; set; }
+    DateTime? UpdatedAt { get; set; }
+}
+
+/// <summary>What the list, get, save and delete services do alike.</summary>
+public static class TenantStore
+{
+    public static IQueryable<T> Rows<T>(this DbContext db, Guid applicationId) where T : class, ITenantEntity =>
+        db.Set<T>().Where(x => x.ApplicationId == applicationId);
+
+    public static async Task<T> FindOrThrowAsync<T>(this DbContext db, Guid applicationId, Guid id, string notFound,
+        CancellationToken cancellationToken = default) where T : class, ITenantEntity =>
+        await db.Rows<T>(applicationId).FirstOrDefaultAsync(x => x.Id == id, cancellationToken)
+        ?? throw new ArgumentException(notFound);
+
+    /// <summary>Adds the row to the application with a new id and saves it.</summary>
+    public static async Task<T> InsertAsync<T>(this DbContext db, Guid applicationId, T row, Guid? actorId = null,
+        CancellationToken cancellationToken = default) where T : class, ITenantEntity
+    {
+        row.Id = Guid.NewGuid();
+        row.ApplicationId = applicationId;
+        if (row is IAuditedEntity audited)
+        {
+            audited.CreatedBy = actorId;
+            audited.CreatedAt = DateTime.UtcNow;
+        }
+        db.Add(row);
+        await db.SaveChangesAsync(cancellationToken);
+        return row;
+    }
+
+    /// <summary>Saves changes made to the row, recording the actor on an audited row.</summary>
+    public static async Task<T> UpdateAsync<T>(this DbContext db, T row, Guid? actorId = null,
+        CancellationToken cancellationToken = default) where T : class
+    {
+        if (row is IAuditedEntity audited)
+        {
+            audited.UpdatedBy = actorId;
+            audited.UpdatedAt = DateTime.UtcNow;
+        }
+        await db.SaveChangesAsync(cancellationToken);
+        return row;
+    }
+
+    public static async Task RemoveAsync<T>(this DbContext db, Guid applicationId, Guid id, string notFound,
+        CancellationToken cancellationToken = default) where T : class, ITenantEntity
+    {
+        db.Remove(await db.FindOrThrowAsync<T>(applicationId, id, notFound, cancellationToken));
+        await db.SaveChangesAsync(cancellationToken);
+    }
+
+    /// <summary>Copies every property of the model's own type onto the row that extends it.</summary>
+    public static T Fill<T, TModel>(this T row, TModel model) where T : TModel
+    {
+        foreach (var property in typeof(TModel).GetProperties().Where(p => p.CanRead && p.CanWrite))
+            property.SetValue(row, property.GetValue(model));
+        return row;
+    }
+
+    /// <summary>Rows where any of the fields holds the keyword (SQL LIKE, the keyword as a parameter).</summary>
+    public static IQueryable<T> WhereKeyword<T>(this IQueryable<T> query, string keyword, params Expression<Func<T, string>>[] fields)
+    {
+        if (string.IsNullOrWhiteSpace(keyword)) return query;
+        var pattern = new { Value = $"%{keyword.Trim()}%" };
+        var row = Expression.Parameter(typeof(T));
+        var like = typeof(DbFunctionsExtensions).GetMethod(nameof(DbFunctionsExtensions.Like),
+            [typeof(DbFunctions), typeof(string), typeof(string)]);
+        var body = fields
+            .Select(field => (Expression)Expression.Call(like, Expression.Constant(EF.Functions),
+                Expression.Invoke(field, row), Expression.Property(Expression.Constant(pattern), "Value")))
+            .Aggregate(Expression.OrElse);
+        return query.Where(Expression.Lambda<Func<T, bool>>(body, row));
+    }
+}

@@ -1,0 +1,61 @@
+using System.Text;
+using GALREVAN.Framework.ApiUtils.Utils;
+using GALREVAN.Identity.Business.Authentication;
+using GALREVAN.SLibrary.Business.CirculationPolicy;
+using GALREVAN.SLibrary.Entities;
+using Hangfire;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.IdentityModel.Tokens;
+
+var builder = WebApplication.CreateBuilder(args);
+var services = builder.Services;
+
+// Settings are read when first needed, so a test host's overrides reach them.
+services.AddDbContext<SLibraryDbContext>((provider, options) =>
+    options.UseSqlite(provider.GetRequiredService<IConfiguration>().GetConnectionString("SLibrary")));
+services.AddScoped<DbContext>(provider => provider.GetRequiredService<SLibraryDbContext>());
+
+services.AddHttpContextAccessor();
+services.AddSingleton<IHttpRequestHelper, HttpRequestHelper>();
+services.AddSingleton<IUserClaimsProvider, UserClaimsProvider>();
+services.AddSingleton<IAuthenticationResponseService, AuthenticationResponseService>();
+
+services.AddScoped<ICirculationPolicyService, CirculationPolicyService>();
+
+services.AddControllers();
+services.AddApiVersioning(options =>
+{
+    options.DefaultApiVersion = new ApiVersion(1, 0);
+    options.AssumeDefaultVersionWhenUnspecified = true;
+    options.ApiVersionReader = new UrlSegmentApiVersionReader();
+}).AddMvc();
+
+services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer();
+services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme).Configure<IConfiguration>((options, configuration) =>
+{
+    // Claims keep their token names ("sub", "sid", "role", "permission").
+    options.MapInboundClaims = false;
+    options.TokenValidationParameters = new TokenValidationParameters
+    {
+        ValidIssuer = configuration["Jwt:Issuer"],
+        ValidAudience = configuration["Jwt:Audience"],
+        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(configuration["Jwt:Key"])),
+        NameClaimType = "name",
+        RoleClaimType = "role"
+    };
+});
+services.AddAuthorization();
+
+services.AddHangfire(configuration => configuration.UseInMemoryStorage());
+services.AddHangfireServer();
+
+var app = builder.Build();
+
+using (var scope = app.Services.CreateScope())
+    scope.ServiceProvider.GetRequiredService<SLibraryDbContext>().Database.EnsureCreated();
+
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllers();
+app.Run();

@@ -1,0 +1,78 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using GALREVAN.Framework.Business;
+using GALREVAN.Identity.Business.Authentication;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+// Hangfire's static job client serves one host at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GALREVAN.SLibrary.Api.IntegrationTests;
+
+/// <summary>The program on a fresh SQLite file of its own; clients carry tokens of the sign-in stand-in.</summary>
+public class ApiFactory : WebApplicationFactory<Program>
+{
+    public Guid ApplicationId { get; } = Guid.NewGuid();
+
+    protected virtual Dictionary<string, string> Settings => [];
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        var database = Path.Combine(Path.GetTempPath(), $"slibrary-test-{Guid.NewGuid():N}.db");
+        builder.UseSetting("ConnectionStrings:SLibrary", $"Data Source={database}");
+        builder.UseSetting("FileSettings:StoragePath", Path.Combine(Path.GetTempPath(), $"slibrary-files-{Guid.NewGuid():N}"));
+        foreach (var (key, value) in Settings) builder.UseSetting(key, value);
+    }
+
+    /// <summary>A client whose token has a fresh sid unless the claims say otherwise.</summary>
+    public HttpClient Client(Dictionary<string, string> claims = null)
+    {
+        var user = new RequestUser { ApplicationId = ApplicationId, UserId = Guid.NewGuid(), UserName = "tester" };
+        claims ??= new() { ["sid"] = Guid.NewGuid().ToString() };
+        var token = Services.GetRequiredService<IAuthenticationResponseService>()
+            .BuildTokenModel(ApplicationId, user, false, claims).Result.Token;
+        return WithToken(token);
+    }
+
+    public HttpClient WithToken(string token)
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        return client;
+    }
+}
+
+public static class Http
+{
+    /// <summary>The response's "data" after checking its status (the body shows when it differs).</summary>
+    public static async Task<JsonNode> Data(this Task<HttpResponseMessage> call, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        var body = await (await call.Check(expected)).Content.ReadAsStringAsync();
+        return JsonNode.Parse(body)?["data"];
+    }
+
+    /// <summary>The "message" of a refused call.</summary>
+    public static async Task<string> Refusal(this Task<HttpResponseMessage> call, HttpStatusCode expected = HttpStatusCode.BadRequest)
+    {
+        var body = await (await call.Check(expected)).Content.ReadAsStringAsync();
+        return (string)JsonNode.Parse(body)?["message"];
+    }
+
+    public static async Task<HttpResponseMessage> Check(this Task<HttpResponseMessage> call, HttpStatusCode expected)
+    {
+        var response = await call;
+        if (response.StatusCode != expected)
+            Assert.Fail($"{response.RequestMessage?.Method} {response.RequestMessage?.RequestUri}: {response.StatusCode} " +
+                        await response.Content.ReadAsStringAsync());
+        return response;
+    }
+
+    public static Task<HttpResponseMessage> Post(this HttpClient client, string url, object body) => client.PostAsJsonAsync(url, body);
+    public static Task<HttpResponseMessage> Put(this HttpClient client, string url, object body) => client.PutAsJsonAsync(url, body);
+
+    public static Task<HttpResponseMessage> Delete(this HttpClient client, string url, object body) =>
+        client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, url) { Content = JsonContent.Create(body) });
+}
