@@ -2,6 +2,7 @@ using System.Text;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Identity.Business.Authentication;
 using GALREVAN.SLibrary.Business.CirculationPolicy;
+using GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
 using GALREVAN.SLibrary.Entities;
 using Hangfire;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -22,6 +23,7 @@ services.AddSingleton<IUserClaimsProvider, UserClaimsProvider>();
 services.AddSingleton<IAuthenticationResponseService, AuthenticationResponseService>();
 
 services.AddScoped<ICirculationPolicyService, CirculationPolicyService>();
+services.AddScoped<IUserSessionService, UserSessionService>();
 
 services.AddControllers();
 services.AddApiVersioning(options =>

@@ -1,6 +1,8 @@
 using System.Linq.Expressions;
 using GALREVAN.SLibrary.Entities.CirculationPolicy;
+using GALREVAN.SLibrary.Entities.UserSession;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace GALREVAN.SLibrary.Entities;
 
@@ -10,6 +12,13 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<CirculationPolicyEntity>();
+        modelBuilder.Entity<UserSessionEntity>();
+
+        // SQLite keeps no time zone: every time is UTC and reads back as such.
+        var utc = new ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
+        foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(t => t.GetProperties())
+                     .Where(p => p.ClrType == typeof(DateTime) || p.ClrType == typeof(DateTime?)))
+            property.SetValueConverter(utc);
     }
 }
 

@@ -1,0 +1,97 @@
+using GALREVAN.SLibrary.Entities.UserSession;
+using GALREVAN.SLibrary.Entities;
+using Microsoft.EntityFrameworkCore;
+
+namespace GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
+
+public enum UserSessionStatus
+{
+    Active,
+    /// <summary>Inside the window before expiry in which the session may be reset.</summary>
+    Warning,
+    Expired,
+    AutoLoggedOut
+}
+
+public class UserSessionResponse
+{
+    public Guid SessionId { get; set; }
+    public DateTime ServerTime { get; set; }
+    public DateTime ExpiresAt { get; set; }
+    public int WarningSeconds { get; set; }
+}
+
+public class UserSessionResetResponse : UserSessionResponse
+{
+    public string Token { get; set; }
+}
+
+/// <summary>What ValidateAsync and ResetAsync answer.</summary>
+public class UserSessionResult
+{
+    public bool Succeeded { get; set; }
+    public UserSessionResponse Session { get; set; }
+    public UserSessionStatus Status { get; set; }
+}
+
+public interface IUserSessionService
+{
+    Task<UserSessionResult> ValidateAsync(Guid applicationId, Guid userId, Guid sessionId, CancellationToken cancellationToken);
+    Task<UserSessionResult> ResetAsync(Guid applicationId, Guid userId, Guid sessionId, CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// Sessions per sid, application and user. Sign-in is another service, so a valid token's sid that has
+/// not been seen starts a session of the configured length.
+/// </summary>
+public class UserSessionService(SLibraryDbContext db, IConfiguration configuration) : IUserSessionService
+{
+    private TimeSpan Duration => TimeSpan.FromSeconds(configuration.GetValue("Session:DurationSeconds", 1800));
+    private int WarningSeconds => configuration.GetValue("Session:WarningSeconds", 120);
+
+    public async Task<UserSessionResult> ValidateAsync(Guid applicationId, Guid userId, Guid sessionId, CancellationToken cancellationToken)
+    {
+        return (await LoadAsync(applicationId, userId, sessionId, cancellationToken)).Item2;
+    }
+
+    public async Task<UserSessionResult> ResetAsync(Guid applicationId, Guid userId, Guid sessionId, CancellationToken cancellationToken)
+    {
+        var (row, result) = await LoadAsync(applicationId, userId, sessionId, cancellationToken);
+        if (result.Status != UserSessionStatus.Warning) return result;
+        row.ExpiresAt = DateTime.UtcNow + Duration;
+        await db.SaveChangesAsync(cancellationToken);
+        var renewed = Describe(row);
+        renewed.Succeeded = true;
+        return renewed;
+    }
+
+    private async Task<(UserSessionEntity, UserSessionResult)> LoadAsync(Guid applicationId, Guid userId, Guid sessionId,
+        CancellationToken cancellationToken)
+    {
+        var row = await db.Rows<UserSessionEntity>(applicationId)
+            .FirstOrDefaultAsync(x => x.UserId == userId && x.SessionId == sessionId, cancellationToken);
+        if (row == null)
+        {
+            row = new UserSessionEntity { UserId = userId, SessionId = sessionId, ExpiresAt = DateTime.UtcNow + Duration };
+            await db.InsertAsync(applicationId, row, cancellationToken: cancellationToken);
+        }
+        return (row, Describe(row));
+    }
+
+    private UserSessionResult Describe(UserSessionEntity row)
+    {
+        var now = DateTime.UtcNow;
+        var status = row.LoggedOut ? UserSessionStatus.AutoLoggedOut
+            : now >= row.ExpiresAt ? UserSessionStatus.Expired
+            : now >= row.ExpiresAt.AddSeconds(-WarningSeconds) ? UserSessionStatus.Warning
+            : UserSessionStatus.Active;
+        return new UserSessionResult
+        {
+            Status = status,
+            Session = new UserSessionResponse
+            {
+                SessionId = row.SessionId, ServerTime = now, ExpiresAt = row.ExpiresAt, WarningSeconds = WarningSeconds
+            }
+        };
+    }
+}
