@@ -1,7 +1,11 @@
 using System.Text;
+using System.Text.Json.Serialization;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Identity.Business.Authentication;
+using GALREVAN.SLibrary.Business.BookAcquisitionOrder;
 using GALREVAN.SLibrary.Business.CirculationPolicy;
+using GALREVAN.SLibrary.Business.FrequencyDefinitions.Service;
+using GALREVAN.SLibrary.Business.NumberingPatterns.Service;
 using GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
 using GALREVAN.SLibrary.Entities;
 using Hangfire;
@@ -24,8 +28,12 @@ services.AddSingleton<IAuthenticationResponseService, AuthenticationResponseServ
 
 services.AddScoped<ICirculationPolicyService, CirculationPolicyService>();
 services.AddScoped<IUserSessionService, UserSessionService>();
+services.AddScoped<IFrequencyDefinitionService, FrequencyDefinitionService>();
+services.AddScoped<INumberingPatternService, NumberingPatternService>();
+services.AddScoped<IBookAcquisitionOrderService, BookAcquisitionOrderService>();
 
-services.AddControllers();
+// Enums travel as their names.
+services.AddControllers().AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 services.AddApiVersioning(options =>
 {
     options.DefaultApiVersion = new ApiVersion(1, 0);

@@ -1,5 +1,8 @@
 using System.Linq.Expressions;
+using GALREVAN.SLibrary.Entities.BookAcquisitionOrder;
 using GALREVAN.SLibrary.Entities.CirculationPolicy;
+using GALREVAN.SLibrary.Entities.FrequencyDefinitions;
+using GALREVAN.SLibrary.Entities.NumberingPatterns;
 using GALREVAN.SLibrary.Entities.UserSession;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
@@ -13,6 +16,9 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
     {
         modelBuilder.Entity<CirculationPolicyEntity>();
         modelBuilder.Entity<UserSessionEntity>();
+        modelBuilder.Entity<FrequencyDefinitionEntity>();
+        modelBuilder.Entity<NumberingPatternEntity>();
+        modelBuilder.Entity<BookAcquisitionOrderEntity>().OwnsMany(x => x.Lines, lines => lines.ToJson());
 
         // SQLite keeps no time zone: every time is UTC and reads back as such.
         var utc = new ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
@@ -78,10 +84,13 @@ public static class TenantStore
         return row;
     }
 
-    public static async Task RemoveAsync<T>(this DbContext db, Guid applicationId, Guid id, string notFound,
+    /// <summary>Deletes the application's rows with these ids; one that is not there is refused.</summary>
+    public static async Task RemoveAsync<T>(this DbContext db, Guid applicationId, ICollection<Guid> ids, string notFound,
         CancellationToken cancellationToken = default) where T : class, ITenantEntity
     {
-        db.Remove(await db.FindOrThrowAsync<T>(applicationId, id, notFound, cancellationToken));
+        var rows = await db.Rows<T>(applicationId).Where(x => ids.Contains(x.Id)).ToListAsync(cancellationToken);
+        if (rows.Count != ids.Distinct().Count()) throw new ArgumentException(notFound);
+        db.RemoveRange(rows);
         await db.SaveChangesAsync(cancellationToken);
     }
 

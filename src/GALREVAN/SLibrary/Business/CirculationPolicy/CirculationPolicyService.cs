@@ -31,5 +31,5 @@ public class CirculationPolicyService(SLibraryDbContext db) : ICirculationPolicy
     public async Task<CirculationPolicyEntity> UpdateAsync(Guid applicationId, Guid id, CirculationPolicyRequestModel model) =>
         await db.UpdateAsync((await GetByIdAsync(applicationId, id)).Fill(model));
 
-    public Task DeleteAsync(Guid applicationId, Guid id) => db.RemoveAsync<CirculationPolicyEntity>(applicationId, id, NotFound);
+    public Task DeleteAsync(Guid applicationId, Guid id) => db.RemoveAsync<CirculationPolicyEntity>(applicationId, [id], NotFound);
 }

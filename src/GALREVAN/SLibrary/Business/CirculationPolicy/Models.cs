@@ -1,5 +1,3 @@
-using GALREVAN.Framework.Common;
-
 namespace GALREVAN.SLibrary.Business.CirculationPolicy.Models;
 
 public class CirculationPolicyRequestModel
@@ -12,7 +10,4 @@ public class CirculationPolicyRequestModel
     public int RenewalDays { get; set; }
 }
 
-public class CirculationPolicyQueryModel : PaginationRequest
-{
-    public string Keyword { get; set; }
-}
+public class CirculationPolicyQueryModel : KeywordQueryModel;

@@ -1,0 +1,52 @@
+using GALREVAN.SLibrary.Business.FrequencyDefinitions.Model;
+using GALREVAN.SLibrary.Entities;
+using GALREVAN.SLibrary.Entities.FrequencyDefinitions;
+using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Common;
+
+namespace GALREVAN.SLibrary.Business.FrequencyDefinitions.Model
+{
+    public enum FrequencyUnit
+    {
+        Day,
+        Week,
+        Month,
+        Year
+    }
+
+    /// <summary>How often a serial comes out: Interval units between two issues.</summary>
+    public class FrequencyDefinitionModel
+    {
+        public string Name { get; set; }
+        public FrequencyUnit Unit { get; set; }
+        public int Interval { get; set; } = 1;
+
+        /// <summary>The date of the issue after the one at <paramref name="date"/>.</summary>
+        public DateTime Next(DateTime date) => Unit switch
+        {
+            FrequencyUnit.Day => date.AddDays(Interval),
+            FrequencyUnit.Week => date.AddDays(7 * Interval),
+            FrequencyUnit.Month => date.AddMonths(Interval),
+            _ => date.AddYears(Interval)
+        };
+    }
+
+    public class FrequencyDefinitionQueryModel : KeywordQueryModel;
+}
+
+namespace GALREVAN.SLibrary.Business.FrequencyDefinitions.Service
+{
+    public interface IFrequencyDefinitionService
+    {
+        Task<List<FrequencyDefinitionEntity>> GetAllAsync(Guid applicationId, CancellationToken cancellationToken);
+        Task<Pagination<FrequencyDefinitionEntity>> FilterAsync(Guid applicationId, FrequencyDefinitionQueryModel query, CancellationToken cancellationToken);
+        Task<FrequencyDefinitionEntity> GetByIdAsync(Guid applicationId, Guid id, CancellationToken cancellationToken);
+        Task<FrequencyDefinitionEntity> CreateAsync(Guid applicationId, FrequencyDefinitionModel model, RequestUser actor, CancellationToken cancellationToken);
+        Task<FrequencyDefinitionEntity> UpdateAsync(Guid applicationId, Guid id, FrequencyDefinitionModel model, RequestUser actor, CancellationToken cancellationToken);
+        Task DeleteAsync(Guid applicationId, Guid id, RequestUser actor, CancellationToken cancellationToken);
+    }
+
+    public class FrequencyDefinitionService(SLibraryDbContext db)
+        : TenantCrudService<FrequencyDefinitionEntity, FrequencyDefinitionModel, FrequencyDefinitionQueryModel>(
+            db, "FrequencyDefinitionNotFound", x => x.Name), IFrequencyDefinitionService;
+}
