@@ -3,9 +3,11 @@ using System.Text.Json.Serialization;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Identity.Business.Authentication;
 using GALREVAN.SLibrary.Business.BookAcquisitionOrder;
+using GALREVAN.SLibrary.Business.CardTemplate;
 using GALREVAN.SLibrary.Business.CirculationPolicy;
 using GALREVAN.SLibrary.Business.FrequencyDefinitions.Service;
 using GALREVAN.SLibrary.Business.NumberingPatterns.Service;
+using GALREVAN.SLibrary.Business.SercurityServices;
 using GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
 using GALREVAN.SLibrary.Entities;
 using Hangfire;
@@ -31,6 +33,8 @@ services.AddScoped<IUserSessionService, UserSessionService>();
 services.AddScoped<IFrequencyDefinitionService, FrequencyDefinitionService>();
 services.AddScoped<INumberingPatternService, NumberingPatternService>();
 services.AddScoped<IBookAcquisitionOrderService, BookAcquisitionOrderService>();
+services.AddScoped<ICardTemplateService, CardTemplateService>();
+services.AddScoped<IPasswordPolicyService, PasswordPolicyService>();
 
 // Enums travel as their names.
 services.AddControllers().AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));

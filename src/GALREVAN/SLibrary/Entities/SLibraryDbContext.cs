@@ -1,8 +1,10 @@
 using System.Linq.Expressions;
 using GALREVAN.SLibrary.Entities.BookAcquisitionOrder;
+using GALREVAN.SLibrary.Entities.CardTemplate;
 using GALREVAN.SLibrary.Entities.CirculationPolicy;
 using GALREVAN.SLibrary.Entities.FrequencyDefinitions;
 using GALREVAN.SLibrary.Entities.NumberingPatterns;
+using GALREVAN.SLibrary.Entities.SercurityServices;
 using GALREVAN.SLibrary.Entities.UserSession;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
@@ -19,6 +21,8 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
         modelBuilder.Entity<FrequencyDefinitionEntity>();
         modelBuilder.Entity<NumberingPatternEntity>();
         modelBuilder.Entity<BookAcquisitionOrderEntity>().OwnsMany(x => x.Lines, lines => lines.ToJson());
+        modelBuilder.Entity<CardTemplateEntity>();
+        modelBuilder.Entity<PasswordPolicyEntity>();
 
         // SQLite keeps no time zone: every time is UTC and reads back as such.
         var utc = new ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
