@@ -4,8 +4,12 @@ using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Identity.Business.Authentication;
 using GALREVAN.SLibrary.Business.BookAcquisitionOrder;
 using GALREVAN.SLibrary.Business.CardTemplate;
+using GALREVAN.SLibrary.Business;
 using GALREVAN.SLibrary.Business.CirculationPolicy;
+using GALREVAN.SLibrary.Business.CollectionManager.Collections;
+using GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes;
 using GALREVAN.SLibrary.Business.FrequencyDefinitions.Service;
+using GALREVAN.SLibrary.Business.Node.FilenetRecord;
 using GALREVAN.SLibrary.Business.NumberingPatterns.Service;
 using GALREVAN.SLibrary.Business.SercurityServices;
 using GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
@@ -35,6 +39,12 @@ services.AddScoped<INumberingPatternService, NumberingPatternService>();
 services.AddScoped<IBookAcquisitionOrderService, BookAcquisitionOrderService>();
 services.AddScoped<ICardTemplateService, CardTemplateService>();
 services.AddScoped<IPasswordPolicyService, PasswordPolicyService>();
+services.AddScoped<FilenetRecordService>();
+services.AddScoped<IFilenetRecordService>(provider => provider.GetRequiredService<FilenetRecordService>());
+services.AddScoped<ILibraryRecordSearchService>(provider => provider.GetRequiredService<FilenetRecordService>());
+services.AddScoped<IBookCollectionsService, BookCollectionsService>();
+services.AddScoped<BookCollectionRecordFilterService>();
+services.AddScoped<IBookCollectionsMapNodesService, BookCollectionsMapNodesService>();
 
 // Enums travel as their names.
 services.AddControllers().AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));

@@ -2,7 +2,9 @@ using System.Linq.Expressions;
 using GALREVAN.SLibrary.Entities.BookAcquisitionOrder;
 using GALREVAN.SLibrary.Entities.CardTemplate;
 using GALREVAN.SLibrary.Entities.CirculationPolicy;
+using GALREVAN.SLibrary.Entities.CollectionManager;
 using GALREVAN.SLibrary.Entities.FrequencyDefinitions;
+using GALREVAN.SLibrary.Entities.Node;
 using GALREVAN.SLibrary.Entities.NumberingPatterns;
 using GALREVAN.SLibrary.Entities.SercurityServices;
 using GALREVAN.SLibrary.Entities.UserSession;
@@ -23,6 +25,9 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
         modelBuilder.Entity<BookAcquisitionOrderEntity>().OwnsMany(x => x.Lines, lines => lines.ToJson());
         modelBuilder.Entity<CardTemplateEntity>();
         modelBuilder.Entity<PasswordPolicyEntity>();
+        modelBuilder.Entity<FilenetRecordEntity>();
+        modelBuilder.Entity<CollectionEntity>();
+        modelBuilder.Entity<CollectionNodeMapEntity>();
 
         // SQLite keeps no time zone: every time is UTC and reads back as such.
         var utc = new ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
