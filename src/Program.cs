@@ -1,5 +1,7 @@
 using System.Text;
 using System.Text.Json.Serialization;
+using GALREVAN.FileManagementService.Business;
+using GALREVAN.FileManagementService.StorageProviders.Business;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Identity.Business.Authentication;
 using GALREVAN.SLibrary.Business.BookAcquisitionOrder;
@@ -31,6 +33,8 @@ services.AddHttpContextAccessor();
 services.AddSingleton<IHttpRequestHelper, HttpRequestHelper>();
 services.AddSingleton<IUserClaimsProvider, UserClaimsProvider>();
 services.AddSingleton<IAuthenticationResponseService, AuthenticationResponseService>();
+services.AddScoped<INodeService, NodeService>();
+services.AddSingleton<IStorageProvider, LocalStorageProvider>();
 
 services.AddScoped<ICirculationPolicyService, CirculationPolicyService>();
 services.AddScoped<IUserSessionService, UserSessionService>();

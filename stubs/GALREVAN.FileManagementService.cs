@@ -1,6 +1,56 @@
 // Stand-in for the maker's file-management service (GALREVAN.FileManagementService), which cannot be
-// had: only the members this program calls, written from their callers.
+// had: only the members this program calls, written from their callers. Its nodes are rows of the
+// program's one database; stored files are read from local disk.
+using GALREVAN.FileManagementService.Entities;
+using GALREVAN.FileManagementService.Entities.Enums;
+using GALREVAN.FileManagementService.Models;
 using GALREVAN.Framework.Common;
+using Microsoft.EntityFrameworkCore;
+
+namespace GALREVAN.FileManagementService.Entities.Enums
+{
+    public enum NodeTypeEnum
+    {
+        Undefined,
+        Folder,
+        File
+    }
+}
+
+namespace GALREVAN.FileManagementService.Entities
+{
+    public class FileMetadata
+    {
+        /// <summary>Where the stored file lies, relative to the program's base directory.</summary>
+        public string FilePath { get; set; }
+    }
+
+    /// <summary>A folder, file or other item (Type names its kind, such as "serial-issue") in a tree.</summary>
+    public class NodeEntity
+    {
+        public Guid Id { get; set; }
+        public Guid ApplicationId { get; set; }
+        public string Name { get; set; }
+        public Guid? ParentId { get; set; }
+        public string Type { get; set; }
+        public NodeTypeEnum NodeTypeObj { get; set; }
+        public Guid? RelatedFileId { get; set; }
+        public FileMetadata FileMetadataObject { get; set; }
+        public DateTime CreatedAt { get; set; }
+    }
+
+    public class FileEntity
+    {
+        public Guid Id { get; set; }
+        public Guid ApplicationId { get; set; }
+        public string Name { get; set; }
+        public Guid? ParentId { get; set; }
+        public string Type { get; set; }
+        public NodeTypeEnum NodeTypeObj { get; set; }
+        public FileMetadata FileMetadataObject { get; set; }
+        public string FileUrl { get; set; }
+    }
+}
 
 namespace GALREVAN.FileManagementService.Models
 {
@@ -8,5 +58,67 @@ namespace GALREVAN.FileManagementService.Models
     public class FileSearchQueryModel : PaginationRequest
     {
         public string Keyword { get; set; }
+    }
+
+    public class NodeQueryModel : PaginationRequest
+    {
+        public Guid ApplicationId { get; set; }
+        public string Type { get; set; }
+        public List<string> Types { get; set; }
+    }
+}
+
+namespace GALREVAN.FileManagementService.Business
+{
+    public interface INodeService
+    {
+        Task<NodeEntity> FindAsync(Guid applicationId, Guid id);
+
+        /// <summary>Every node below the given one, at any depth.</summary>
+        Task<List<NodeEntity>> GetDescendants(Guid applicationId, Guid id);
+
+        Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query);
+    }
+
+    public class NodeService(DbContext db) : INodeService
+    {
+        private IQueryable<NodeEntity> Nodes(Guid applicationId) => db.Set<NodeEntity>().Where(x => x.ApplicationId == applicationId);
+
+        public Task<NodeEntity> FindAsync(Guid applicationId, Guid id) => Nodes(applicationId).FirstOrDefaultAsync(x => x.Id == id);
+
+        public async Task<List<NodeEntity>> GetDescendants(Guid applicationId, Guid id)
+        {
+            var result = new List<NodeEntity>();
+            for (var parents = new List<Guid?> { id }; parents.Count > 0;)
+            {
+                var level = await Nodes(applicationId).Where(x => parents.Contains(x.ParentId)).ToListAsync();
+                result.AddRange(level);
+                parents = level.Select(x => (Guid?)x.Id).ToList();
+            }
+            return result;
+        }
+
+        public Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query)
+        {
+            var types = query?.Types ?? [];
+            return Nodes(applicationId)
+                .Where(x => (query.Type == null || x.Type == query.Type) && (types.Count == 0 || types.Contains(x.Type)))
+                .OrderByDescending(x => x.CreatedAt).ToPaginationAsync(query);
+        }
+    }
+}
+
+namespace GALREVAN.FileManagementService.StorageProviders.Business
+{
+    public interface IStorageProvider
+    {
+        Task<Stream> GetFileContentStreamAsync(FileEntity file);
+    }
+
+    /// <summary>Files on local disk, their FileUrl taken under the program's base directory.</summary>
+    public class LocalStorageProvider : IStorageProvider
+    {
+        public async Task<Stream> GetFileContentStreamAsync(FileEntity file) =>
+            new MemoryStream(await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, file.FileUrl)));
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using GALREVAN.FileManagementService.Entities;
 using GALREVAN.SLibrary.Entities.BookAcquisitionOrder;
 using GALREVAN.SLibrary.Entities.CardTemplate;
 using GALREVAN.SLibrary.Entities.CirculationPolicy;
@@ -28,6 +29,7 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
         modelBuilder.Entity<FilenetRecordEntity>();
         modelBuilder.Entity<CollectionEntity>();
         modelBuilder.Entity<CollectionNodeMapEntity>();
+        modelBuilder.Entity<NodeEntity>().OwnsOne(x => x.FileMetadataObject, metadata => metadata.ToJson());
 
         // SQLite keeps no time zone: every time is UTC and reads back as such.
         var utc = new ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));

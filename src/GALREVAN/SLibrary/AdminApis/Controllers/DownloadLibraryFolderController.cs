@@ -132,10 +132,10 @@ namespace GALREVAN.SLibrary.AdminApis.Controllers
                         var content =await _storageProvider.GetFileContentStreamAsync(this.ConvertNodeToFile(child));
                         await content.CopyToAsync(destinationStream);
                     }
-                    // The recursive call passes rootPath, not childDir, so deeper levels are
-                    // written beside this folder rather than inside it; it also writes folder's
-                    // direct files into rootPath a second time.
-                    await CreateChildFolderAndFile(rootPath, folder.Id, folders, files);
+                    // The recursive call fills childDir, so deeper levels land inside this folder;
+                    // it also writes folder's direct files into childDir again, under the level's
+                    // own naming.
+                    await CreateChildFolderAndFile(childDir, folder.Id, folders, files);
                 }
             }
         }
