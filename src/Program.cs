@@ -12,9 +12,11 @@ using GALREVAN.SLibrary.Business.CollectionManager.Collections;
 using GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes;
 using GALREVAN.SLibrary.Business.FrequencyDefinitions.Service;
 using GALREVAN.SLibrary.Business.Node.FilenetRecord;
+using GALREVAN.SLibrary.Business.Node.Variant;
 using GALREVAN.SLibrary.Business.NumberingPatterns.Service;
 using GALREVAN.SLibrary.Business.SercurityServices;
 using GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
+using GALREVAN.SLibrary.Business.StockQuants;
 using GALREVAN.SLibrary.Entities;
 using Hangfire;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -49,6 +51,9 @@ services.AddScoped<ILibraryRecordSearchService>(provider => provider.GetRequired
 services.AddScoped<IBookCollectionsService, BookCollectionsService>();
 services.AddScoped<BookCollectionRecordFilterService>();
 services.AddScoped<IBookCollectionsMapNodesService, BookCollectionsMapNodesService>();
+services.AddScoped<IVariantService, VariantService>();
+services.AddScoped<IVariantBatchService, VariantBatchService>();
+services.AddScoped<IStockQuantLibraryService, StockQuantLibraryService>();
 
 // Enums travel as their names.
 services.AddControllers().AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));

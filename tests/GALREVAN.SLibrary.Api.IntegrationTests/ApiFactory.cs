@@ -70,6 +70,10 @@ public static class Http
         return response;
     }
 
+    /// <summary>Catalogues a record and answers its id.</summary>
+    public static async Task<Guid> Record(this HttpClient client, string title, string author = "Nam Cao") =>
+        (Guid)(await client.Post("/v1/filenet-records", new { title, author }).Data())["id"];
+
     public static Task<HttpResponseMessage> Post(this HttpClient client, string url, object body) => client.PostAsJsonAsync(url, body);
     public static Task<HttpResponseMessage> Put(this HttpClient client, string url, object body) => client.PutAsJsonAsync(url, body);
 

@@ -7,15 +7,12 @@ public class RecordTests(ApiFactory factory) : IClassFixture<ApiFactory>
 {
     private const string Records = "/v1/filenet-records";
 
-    private static async Task<string> Catalogue(HttpClient client, string title, string author) =>
-        (string)(await client.Post(Records, new { title, author, publisher = "NXB Trẻ", publicationYear = 2020 }).Data())["id"];
-
     [Fact]
     public async Task Records_are_saved_updated_filtered_searched_and_deleted()
     {
         var client = factory.Client();
-        var id = await Catalogue(client, "Số đỏ", "Vũ Trọng Phụng");
-        await Catalogue(client, "Truyện Kiều", "Nguyễn Du");
+        var id = await client.Record("Số đỏ", "Vũ Trọng Phụng");
+        await client.Record("Truyện Kiều", "Nguyễn Du");
         await client.Put($"{Records}/{id}", new { title = "Số đỏ (tái bản)", author = "Vũ Trọng Phụng", isbn = "978-1" }).Data();
 
         var page = await client.Post($"{Records}/filter", new { keyword = "tái bản" }).Data();
@@ -38,8 +35,8 @@ public class RecordTests(ApiFactory factory) : IClassFixture<ApiFactory>
         Assert.Equal("Văn học Việt Nam", (string)(await client.Post($"{url}/filter", new { keyword = "VH" }).Data())["content"][0]["name"]);
 
         var nodes = $"/v1/collection-node-mappings/{id}/nodes";
-        var first = await Catalogue(client, "Chí Phèo", "Nam Cao");
-        var second = await Catalogue(client, "Lão Hạc", "Nam Cao");
+        var first = await client.Record("Chí Phèo");
+        var second = await client.Record("Lão Hạc");
         Assert.Equal(2, (int)await client.Post(nodes, new { nodeIds = new[] { first, second, first } }).Data());
         Assert.Equal(0, (int)await client.Post(nodes, new { nodeIds = new[] { second } }).Data());
         Assert.Equal("NodeNotFound", await client.Post(nodes, new { nodeIds = new[] { Guid.NewGuid() } }).Refusal());
@@ -47,7 +44,7 @@ public class RecordTests(ApiFactory factory) : IClassFixture<ApiFactory>
         Assert.Equal(2, (int)(await client.GetAsync(nodes).Data())["totalRecords"]);
 
         Assert.Equal(1, (int)await client.Delete(nodes, new { nodeIds = new[] { first } }).Data());
-        Assert.Equal(second, (string)(await client.GetAsync(nodes).Data())["content"].AsArray().Single()["id"]);
+        Assert.Equal(second, (Guid)(await client.GetAsync(nodes).Data())["content"].AsArray().Single()["id"]);
 
         await client.DeleteAsync($"{url}/{id}").Data();
         Assert.Equal("CollectionNotFound", await client.GetAsync(nodes).Refusal());

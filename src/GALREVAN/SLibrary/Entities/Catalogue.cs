@@ -1,5 +1,6 @@
 using GALREVAN.SLibrary.Business.CollectionManager.Collections.Model;
 using GALREVAN.SLibrary.Business.Node.FilenetRecord.Models;
+using GALREVAN.SLibrary.Business.Node.Variant.Models;
 
 namespace GALREVAN.SLibrary.Entities.Node
 {
@@ -35,5 +36,37 @@ namespace GALREVAN.SLibrary.Entities.CollectionManager
         public Guid NodeId { get; set; }
         public Guid? CreatedBy { get; set; }
         public DateTime CreatedAt { get; set; }
+    }
+}
+
+namespace GALREVAN.SLibrary.Entities.Node
+{
+    /// <summary>A copy; Title is the record's title (or the serial issue's name) when it was made.</summary>
+    public class VariantEntity : VariantRequestModel, ITenantEntity, IAuditedEntity
+    {
+        public Guid Id { get; set; }
+        public Guid ApplicationId { get; set; }
+        public string Title { get; set; }
+        /// <summary>The library the copy belongs to, where transfers bring it back.</summary>
+        public Guid? HomeLibraryId { get; set; }
+        public VariantStatus Status { get; set; }
+        public Guid? CreatedBy { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public Guid? UpdatedBy { get; set; }
+        public DateTime? UpdatedAt { get; set; }
+    }
+
+    public class VariantBatchEntity : VariantBatchRequestModel, ITenantEntity, IAuditedEntity
+    {
+        public Guid Id { get; set; }
+        public Guid ApplicationId { get; set; }
+        public VariantBatchStatus Status { get; set; }
+        /// <summary>How many copies the job has made so far.</summary>
+        public int Created { get; set; }
+        public string Message { get; set; }
+        public Guid? CreatedBy { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public Guid? UpdatedBy { get; set; }
+        public DateTime? UpdatedAt { get; set; }
     }
 }

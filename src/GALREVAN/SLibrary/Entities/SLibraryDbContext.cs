@@ -29,6 +29,8 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
         modelBuilder.Entity<FilenetRecordEntity>();
         modelBuilder.Entity<CollectionEntity>();
         modelBuilder.Entity<CollectionNodeMapEntity>();
+        modelBuilder.Entity<VariantEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
+        modelBuilder.Entity<VariantBatchEntity>();
         modelBuilder.Entity<NodeEntity>().OwnsOne(x => x.FileMetadataObject, metadata => metadata.ToJson());
 
         // SQLite keeps no time zone: every time is UTC and reads back as such.
