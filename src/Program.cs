@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.StorageProviders.Business;
 using GALREVAN.Framework.ApiUtils.Utils;
+using GALREVAN.OrderService.Business;
 using GALREVAN.Identity.Business.Authentication;
 using GALREVAN.SLibrary.Business.BookAcquisitionOrder;
 using GALREVAN.SLibrary.Business.CardTemplate;
@@ -14,8 +15,11 @@ using GALREVAN.SLibrary.Business.FrequencyDefinitions.Service;
 using GALREVAN.SLibrary.Business.Node.FilenetRecord;
 using GALREVAN.SLibrary.Business.Node.Variant;
 using GALREVAN.SLibrary.Business.NumberingPatterns.Service;
+using GALREVAN.SLibrary.Business.Order;
+using GALREVAN.SLibrary.Business.ProcessLineItem;
 using GALREVAN.SLibrary.Business.SercurityServices;
 using GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
+using GALREVAN.SLibrary.Business.StatusChangeSchedule;
 using GALREVAN.SLibrary.Business.StockQuants;
 using GALREVAN.SLibrary.Entities;
 using Hangfire;
@@ -37,6 +41,7 @@ services.AddSingleton<IUserClaimsProvider, UserClaimsProvider>();
 services.AddSingleton<IAuthenticationResponseService, AuthenticationResponseService>();
 services.AddScoped<INodeService, NodeService>();
 services.AddSingleton<IStorageProvider, LocalStorageProvider>();
+services.AddScoped<IOrderLineItemRepository, OrderLineItemRepository>();
 
 services.AddScoped<ICirculationPolicyService, CirculationPolicyService>();
 services.AddScoped<IUserSessionService, UserSessionService>();
@@ -54,6 +59,11 @@ services.AddScoped<IBookCollectionsMapNodesService, BookCollectionsMapNodesServi
 services.AddScoped<IVariantService, VariantService>();
 services.AddScoped<IVariantBatchService, VariantBatchService>();
 services.AddScoped<IStockQuantLibraryService, StockQuantLibraryService>();
+services.AddScoped<IProcessLineItemsService, ProcessLineItemsService>();
+services.AddScoped<LibraryReturnService>();
+services.AddScoped<LibraryRenewalService>();
+services.AddScoped<ILibraryOrderStatusService, LibraryOrderStatusService>();
+services.AddScoped<IStatusChangeLineItemsService, StatusChangeLineItemsService>();
 
 // Enums travel as their names.
 services.AddControllers().AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));

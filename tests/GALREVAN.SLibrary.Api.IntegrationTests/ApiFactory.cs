@@ -74,6 +74,18 @@ public static class Http
     public static async Task<Guid> Record(this HttpClient client, string title, string author = "Nam Cao") =>
         (Guid)(await client.Post("/v1/filenet-records", new { title, author }).Data())["id"];
 
+    /// <summary>Makes copies on the shelf of a new record and answers their codes.</summary>
+    public static async Task<string[]> Copies(this HttpClient client, params string[] codes)
+    {
+        var record = await client.Record($"Record of {codes[0]}");
+        foreach (var code in codes)
+            await client.Post("/v1/variants", new { code, nodeId = record, price = 100000m }).Data();
+        return codes;
+    }
+
+    public static async Task<Guid> Policy(this HttpClient client, int loanDays = 14, int maxRenewals = 2) =>
+        (Guid)(await client.Post("/v1/circulation-policies", new { name = "Policy", loanDays, maxRenewals, renewalDays = 3 }).Data())["id"];
+
     public static Task<HttpResponseMessage> Post(this HttpClient client, string url, object body) => client.PostAsJsonAsync(url, body);
     public static Task<HttpResponseMessage> Put(this HttpClient client, string url, object body) => client.PutAsJsonAsync(url, body);
 

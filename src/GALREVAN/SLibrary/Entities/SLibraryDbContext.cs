@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using GALREVAN.FileManagementService.Entities;
+using GALREVAN.OrderService.Entities;
 using GALREVAN.SLibrary.Entities.BookAcquisitionOrder;
 using GALREVAN.SLibrary.Entities.CardTemplate;
 using GALREVAN.SLibrary.Entities.CirculationPolicy;
@@ -31,6 +32,7 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
         modelBuilder.Entity<CollectionNodeMapEntity>();
         modelBuilder.Entity<VariantEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
         modelBuilder.Entity<VariantBatchEntity>();
+        modelBuilder.Entity<OrderLineItemEntity>();
         modelBuilder.Entity<NodeEntity>().OwnsOne(x => x.FileMetadataObject, metadata => metadata.ToJson());
 
         // SQLite keeps no time zone: every time is UTC and reads back as such.
