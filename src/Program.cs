@@ -17,6 +17,7 @@ using GALREVAN.SLibrary.Business.Node.Variant;
 using GALREVAN.SLibrary.Business.NumberingPatterns.Service;
 using GALREVAN.SLibrary.Business.Order;
 using GALREVAN.SLibrary.Business.ProcessLineItem;
+using GALREVAN.SLibrary.Business.ReaderFinance;
 using GALREVAN.SLibrary.Business.SercurityServices;
 using GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
 using GALREVAN.SLibrary.Business.StatusChangeSchedule;
@@ -64,6 +65,7 @@ services.AddScoped<LibraryReturnService>();
 services.AddScoped<LibraryRenewalService>();
 services.AddScoped<ILibraryOrderStatusService, LibraryOrderStatusService>();
 services.AddScoped<IStatusChangeLineItemsService, StatusChangeLineItemsService>();
+services.AddScoped<IReaderFinanceService, ReaderFinanceService>();
 
 // Enums travel as their names.
 services.AddControllers().AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));

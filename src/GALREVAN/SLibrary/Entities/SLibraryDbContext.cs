@@ -8,6 +8,7 @@ using GALREVAN.SLibrary.Entities.CollectionManager;
 using GALREVAN.SLibrary.Entities.FrequencyDefinitions;
 using GALREVAN.SLibrary.Entities.Node;
 using GALREVAN.SLibrary.Entities.NumberingPatterns;
+using GALREVAN.SLibrary.Entities.ReaderFinance;
 using GALREVAN.SLibrary.Entities.SercurityServices;
 using GALREVAN.SLibrary.Entities.UserSession;
 using Microsoft.EntityFrameworkCore;
@@ -33,6 +34,10 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
         modelBuilder.Entity<VariantEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
         modelBuilder.Entity<VariantBatchEntity>();
         modelBuilder.Entity<OrderLineItemEntity>();
+        modelBuilder.Entity<ReaderPaymentTypeEntity>();
+        var invoice = modelBuilder.Entity<ReaderInvoiceEntity>();
+        invoice.HasMany(x => x.Transactions).WithOne().HasForeignKey(x => x.InvoiceId);
+        invoice.HasMany(x => x.Adjustments).WithOne().HasForeignKey(x => x.InvoiceId);
         modelBuilder.Entity<NodeEntity>().OwnsOne(x => x.FileMetadataObject, metadata => metadata.ToJson());
 
         // SQLite keeps no time zone: every time is UTC and reads back as such.
