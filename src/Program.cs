@@ -18,11 +18,14 @@ using GALREVAN.SLibrary.Business.NumberingPatterns.Service;
 using GALREVAN.SLibrary.Business.Order;
 using GALREVAN.SLibrary.Business.ProcessLineItem;
 using GALREVAN.SLibrary.Business.ReaderFinance;
+using GALREVAN.SLibrary.Business.ResPartner.UserCard;
+using GALREVAN.SLibrary.Business.ResPartner.UserCard.PhotoImport;
 using GALREVAN.SLibrary.Business.SercurityServices;
 using GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
 using GALREVAN.SLibrary.Business.StatusChangeSchedule;
 using GALREVAN.SLibrary.Business.StockQuants;
 using GALREVAN.SLibrary.Entities;
+using GALREVAN.SLibrary.ExportImport.Business.UserCard;
 using Hangfire;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
@@ -66,6 +69,9 @@ services.AddScoped<LibraryRenewalService>();
 services.AddScoped<ILibraryOrderStatusService, LibraryOrderStatusService>();
 services.AddScoped<IStatusChangeLineItemsService, StatusChangeLineItemsService>();
 services.AddScoped<IReaderFinanceService, ReaderFinanceService>();
+services.AddScoped<IUserCardServices, UserCardServices>();
+services.AddScoped<IUserCardExportService, UserCardExportService>();
+services.AddScoped<IUserCardPhotoImportService, UserCardPhotoImportService>();
 
 // Enums travel as their names.
 services.AddControllers().AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));

@@ -9,6 +9,7 @@ using GALREVAN.SLibrary.Entities.FrequencyDefinitions;
 using GALREVAN.SLibrary.Entities.Node;
 using GALREVAN.SLibrary.Entities.NumberingPatterns;
 using GALREVAN.SLibrary.Entities.ReaderFinance;
+using GALREVAN.SLibrary.Entities.ResPartner;
 using GALREVAN.SLibrary.Entities.SercurityServices;
 using GALREVAN.SLibrary.Entities.UserSession;
 using Microsoft.EntityFrameworkCore;
@@ -38,6 +39,9 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
         var invoice = modelBuilder.Entity<ReaderInvoiceEntity>();
         invoice.HasMany(x => x.Transactions).WithOne().HasForeignKey(x => x.InvoiceId);
         invoice.HasMany(x => x.Adjustments).WithOne().HasForeignKey(x => x.InvoiceId);
+        modelBuilder.Entity<UserCardEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
+        modelBuilder.Entity<PhotoImportBatchEntity>();
+        modelBuilder.Entity<PhotoImportRowEntity>();
         modelBuilder.Entity<NodeEntity>().OwnsOne(x => x.FileMetadataObject, metadata => metadata.ToJson());
 
         // SQLite keeps no time zone: every time is UTC and reads back as such.
