@@ -3,29 +3,9 @@ using System.Text.Json.Serialization;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.StorageProviders.Business;
 using GALREVAN.Framework.ApiUtils.Utils;
-using GALREVAN.OrderService.Business;
 using GALREVAN.Identity.Business.Authentication;
-using GALREVAN.SLibrary.Business.BookAcquisitionOrder;
-using GALREVAN.SLibrary.Business.CardTemplate;
-using GALREVAN.SLibrary.Business;
-using GALREVAN.SLibrary.Business.CirculationPolicy;
-using GALREVAN.SLibrary.Business.CollectionManager.Collections;
-using GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes;
-using GALREVAN.SLibrary.Business.FrequencyDefinitions.Service;
-using GALREVAN.SLibrary.Business.Node.FilenetRecord;
-using GALREVAN.SLibrary.Business.Node.Variant;
-using GALREVAN.SLibrary.Business.NumberingPatterns.Service;
-using GALREVAN.SLibrary.Business.Order;
-using GALREVAN.SLibrary.Business.ProcessLineItem;
-using GALREVAN.SLibrary.Business.ReaderFinance;
-using GALREVAN.SLibrary.Business.ResPartner.UserCard;
-using GALREVAN.SLibrary.Business.ResPartner.UserCard.PhotoImport;
-using GALREVAN.SLibrary.Business.SercurityServices;
-using GALREVAN.SLibrary.Business.SercurityServices.UserSessionService;
-using GALREVAN.SLibrary.Business.StatusChangeSchedule;
-using GALREVAN.SLibrary.Business.StockQuants;
+using GALREVAN.OrderService.Business;
 using GALREVAN.SLibrary.Entities;
-using GALREVAN.SLibrary.ExportImport.Business.UserCard;
 using Hangfire;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
@@ -47,31 +27,15 @@ services.AddScoped<INodeService, NodeService>();
 services.AddSingleton<IStorageProvider, LocalStorageProvider>();
 services.AddScoped<IOrderLineItemRepository, OrderLineItemRepository>();
 
-services.AddScoped<ICirculationPolicyService, CirculationPolicyService>();
-services.AddScoped<IUserSessionService, UserSessionService>();
-services.AddScoped<IFrequencyDefinitionService, FrequencyDefinitionService>();
-services.AddScoped<INumberingPatternService, NumberingPatternService>();
-services.AddScoped<IBookAcquisitionOrderService, BookAcquisitionOrderService>();
-services.AddScoped<ICardTemplateService, CardTemplateService>();
-services.AddScoped<IPasswordPolicyService, PasswordPolicyService>();
-services.AddScoped<FilenetRecordService>();
-services.AddScoped<IFilenetRecordService>(provider => provider.GetRequiredService<FilenetRecordService>());
-services.AddScoped<ILibraryRecordSearchService>(provider => provider.GetRequiredService<FilenetRecordService>());
-services.AddScoped<IBookCollectionsService, BookCollectionsService>();
-services.AddScoped<BookCollectionRecordFilterService>();
-services.AddScoped<IBookCollectionsMapNodesService, BookCollectionsMapNodesService>();
-services.AddScoped<IVariantService, VariantService>();
-services.AddScoped<IVariantBatchService, VariantBatchService>();
-services.AddScoped<IStockQuantLibraryService, StockQuantLibraryService>();
-services.AddScoped<IProcessLineItemsService, ProcessLineItemsService>();
-services.AddScoped<LibraryReturnService>();
-services.AddScoped<LibraryRenewalService>();
-services.AddScoped<ILibraryOrderStatusService, LibraryOrderStatusService>();
-services.AddScoped<IStatusChangeLineItemsService, StatusChangeLineItemsService>();
-services.AddScoped<IReaderFinanceService, ReaderFinanceService>();
-services.AddScoped<IUserCardServices, UserCardServices>();
-services.AddScoped<IUserCardExportService, UserCardExportService>();
-services.AddScoped<IUserCardPhotoImportService, UserCardPhotoImportService>();
+// The business services: each under the interfaces it implements, and as itself.
+foreach (var type in typeof(Program).Assembly.GetTypes().Where(t =>
+             t is { IsClass: true, IsAbstract: false, IsNested: false } && t.Namespace?.StartsWith("GALREVAN.SLibrary.") == true
+             && (t.Name.EndsWith("Service") || t.Name.EndsWith("Services"))))
+{
+    services.AddScoped(type);
+    foreach (var contract in type.GetInterfaces())
+        services.AddScoped(contract, provider => provider.GetRequiredService(type));
+}
 
 // Enums travel as their names.
 services.AddControllers().AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));

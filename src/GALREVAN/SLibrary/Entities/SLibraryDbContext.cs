@@ -2,47 +2,31 @@ using System.Linq.Expressions;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.OrderService.Entities;
 using GALREVAN.SLibrary.Entities.BookAcquisitionOrder;
-using GALREVAN.SLibrary.Entities.CardTemplate;
-using GALREVAN.SLibrary.Entities.CirculationPolicy;
-using GALREVAN.SLibrary.Entities.CollectionManager;
-using GALREVAN.SLibrary.Entities.FrequencyDefinitions;
 using GALREVAN.SLibrary.Entities.Node;
-using GALREVAN.SLibrary.Entities.NumberingPatterns;
 using GALREVAN.SLibrary.Entities.ReaderFinance;
 using GALREVAN.SLibrary.Entities.ResPartner;
-using GALREVAN.SLibrary.Entities.SercurityServices;
-using GALREVAN.SLibrary.Entities.UserSession;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace GALREVAN.SLibrary.Entities;
 
-/// <summary>The program's one database: its own tables and those of the stand-ins that keep data.</summary>
+/// <summary>
+/// The program's one database: its own tables (every ITenantEntity) and those of the stand-ins that keep data.
+/// </summary>
 public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : DbContext(options)
 {
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        modelBuilder.Entity<CirculationPolicyEntity>();
-        modelBuilder.Entity<UserSessionEntity>();
-        modelBuilder.Entity<FrequencyDefinitionEntity>();
-        modelBuilder.Entity<NumberingPatternEntity>();
-        modelBuilder.Entity<BookAcquisitionOrderEntity>().OwnsMany(x => x.Lines, lines => lines.ToJson());
-        modelBuilder.Entity<CardTemplateEntity>();
-        modelBuilder.Entity<PasswordPolicyEntity>();
-        modelBuilder.Entity<FilenetRecordEntity>();
-        modelBuilder.Entity<CollectionEntity>();
-        modelBuilder.Entity<CollectionNodeMapEntity>();
-        modelBuilder.Entity<VariantEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
-        modelBuilder.Entity<VariantBatchEntity>();
+        foreach (var type in GetType().Assembly.GetTypes().Where(t => t.IsClass && typeof(ITenantEntity).IsAssignableFrom(t)))
+            modelBuilder.Entity(type);
         modelBuilder.Entity<OrderLineItemEntity>();
-        modelBuilder.Entity<ReaderPaymentTypeEntity>();
+        modelBuilder.Entity<NodeEntity>().OwnsOne(x => x.FileMetadataObject, metadata => metadata.ToJson());
+        modelBuilder.Entity<BookAcquisitionOrderEntity>().OwnsMany(x => x.Lines, lines => lines.ToJson());
+        modelBuilder.Entity<VariantEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
+        modelBuilder.Entity<UserCardEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
         var invoice = modelBuilder.Entity<ReaderInvoiceEntity>();
         invoice.HasMany(x => x.Transactions).WithOne().HasForeignKey(x => x.InvoiceId);
         invoice.HasMany(x => x.Adjustments).WithOne().HasForeignKey(x => x.InvoiceId);
-        modelBuilder.Entity<UserCardEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
-        modelBuilder.Entity<PhotoImportBatchEntity>();
-        modelBuilder.Entity<PhotoImportRowEntity>();
-        modelBuilder.Entity<NodeEntity>().OwnsOne(x => x.FileMetadataObject, metadata => metadata.ToJson());
 
         // SQLite keeps no time zone: every time is UTC and reads back as such.
         var utc = new ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
