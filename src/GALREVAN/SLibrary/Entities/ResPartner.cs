@@ -1,5 +1,6 @@
 using GALREVAN.SLibrary.Business.ResPartner.UserCard.Models;
 using GALREVAN.SLibrary.Business.ResPartner.UserCard.PhotoImport.Models;
+using GALREVAN.SLibrary.Business.UserCardGroup.Models;
 
 namespace GALREVAN.SLibrary.Entities.ResPartner;
 
@@ -40,4 +41,41 @@ public class PhotoImportRowEntity : ITenantEntity
     public string CardCode { get; set; }
     public string Reason { get; set; }
     public bool Imported { get; set; }
+}
+
+public class CardImportBatchEntity : ITenantEntity
+{
+    public Guid Id { get; set; }
+    public Guid ApplicationId { get; set; }
+    /// <summary>The library the cards are made in.</summary>
+    public Guid LibraryId { get; set; }
+    public string FileName { get; set; }
+    public int Total { get; set; }
+    public int Valid { get; set; }
+    public int Invalid => Total - Valid;
+    public bool Confirmed { get; set; }
+    public Guid? CreatedBy { get; set; }
+}
+
+/// <summary>A row of an Excel import: valid while Message is empty. Id is the row's own.</summary>
+public class CardImportRowEntity : UserCardRequestModel, ITenantEntity
+{
+    public Guid ApplicationId { get; set; }
+    public Guid BatchId { get; set; }
+    public int RowNumber { get; set; }
+    public string Message { get; set; }
+}
+
+public class UserCardGroupEntity : UserCardGroupRequestModel, ITenantEntity
+{
+    public Guid Id { get; set; }
+    public Guid ApplicationId { get; set; }
+}
+
+public class UserCardGroupMemberEntity : ITenantEntity
+{
+    public Guid Id { get; set; }
+    public Guid ApplicationId { get; set; }
+    public Guid GroupId { get; set; }
+    public Guid UserCardId { get; set; }
 }
