@@ -20,6 +20,7 @@ services.AddDbContext<SLibraryDbContext>((provider, options) =>
 services.AddScoped<DbContext>(provider => provider.GetRequiredService<SLibraryDbContext>());
 
 services.AddHttpContextAccessor();
+services.AddMemoryCache();
 services.AddSingleton<IHttpRequestHelper, HttpRequestHelper>();
 services.AddSingleton<IUserClaimsProvider, UserClaimsProvider>();
 services.AddSingleton<IAuthenticationResponseService, AuthenticationResponseService>();

@@ -70,6 +70,13 @@ public static class Http
         return response;
     }
 
+    /// <summary>The client, its calls made for an application of their own (X-Application-Id).</summary>
+    public static HttpClient InNewApplication(this HttpClient client)
+    {
+        client.DefaultRequestHeaders.Add("X-Application-Id", Guid.NewGuid().ToString());
+        return client;
+    }
+
     /// <summary>Catalogues a record and answers its id.</summary>
     public static async Task<Guid> Record(this HttpClient client, string title, string author = "Nam Cao") =>
         (Guid)(await client.Post("/v1/filenet-records", new { title, author }).Data())["id"];

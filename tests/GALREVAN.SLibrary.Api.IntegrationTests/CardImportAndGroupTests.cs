@@ -40,9 +40,7 @@ public class CardImportAndGroupTests(ApiFactory factory) : IClassFixture<ApiFact
         var cards = await client.Post("/v1/user-cards/filter", new { keyword = "X-" }).Data();
         Assert.Equal(2, (int)cards["totalRecords"]);
         Assert.Equal(library.ToString(), (string)cards["content"][0]["libraryId"]);
-        var stranger = factory.Client();
-        stranger.DefaultRequestHeaders.Add("X-Application-Id", Guid.NewGuid().ToString());
-        Assert.Equal("ImportBatchNotFound", await stranger.GetAsync($"{Url}/{batch["id"]}").Refusal());
+        Assert.Equal("ImportBatchNotFound", await factory.Client().InNewApplication().GetAsync($"{Url}/{batch["id"]}").Refusal());
         Assert.StartsWith("Chọn file .xlsx", await client.PostAsync($"{Url}/validate", Form("cards.csv", [1], library)).Refusal());
     }
 

@@ -79,3 +79,19 @@ public class UserCardGroupMemberEntity : ITenantEntity
     public Guid GroupId { get; set; }
     public Guid UserCardId { get; set; }
 }
+
+/// <summary>A reader's visit to the library, with the staff who let them in and out.</summary>
+public class ReaderVisitEntity : ITenantEntity
+{
+    public Guid Id { get; set; }
+    public Guid ApplicationId { get; set; }
+    public Guid UserCardId { get; set; }
+    public string CardNumber { get; set; }
+    public string ReaderName { get; set; }
+    public DateTime CheckInAt { get; set; }
+    public Guid CheckInBy { get; set; }
+    public string CheckInByName { get; set; }
+    public DateTime? CheckOutAt { get; set; }
+    public Guid? CheckOutBy { get; set; }
+    public string CheckOutByName { get; set; }
+}
