@@ -78,6 +78,8 @@ namespace GALREVAN.FileManagementService.Business
         Task<List<NodeEntity>> GetDescendants(Guid applicationId, Guid id);
 
         Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query);
+
+        Task<NodeEntity> CreateAsync(Guid applicationId, NodeEntity node);
     }
 
     public class NodeService(DbContext db) : INodeService
@@ -104,6 +106,14 @@ namespace GALREVAN.FileManagementService.Business
             return Nodes(applicationId)
                 .Where(x => (query.Type == null || x.Type == query.Type) && (types.Count == 0 || types.Contains(x.Type)))
                 .OrderByDescending(x => x.CreatedAt).ToPaginationAsync(query);
+        }
+
+        public async Task<NodeEntity> CreateAsync(Guid applicationId, NodeEntity node)
+        {
+            (node.Id, node.ApplicationId, node.CreatedAt) = (Guid.NewGuid(), applicationId, DateTime.UtcNow);
+            db.Add(node);
+            await db.SaveChangesAsync();
+            return node;
         }
     }
 }

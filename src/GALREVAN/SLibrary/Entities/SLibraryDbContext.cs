@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using GALREVAN.FileManagementService.Entities;
+using GALREVAN.Framework.Common;
 using GALREVAN.OrderService.Entities;
 using GALREVAN.SLibrary.Entities.BookAcquisitionOrder;
 using GALREVAN.SLibrary.Entities.Node;
@@ -24,6 +25,7 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
         modelBuilder.Entity<BookAcquisitionOrderEntity>().OwnsMany(x => x.Lines, lines => lines.ToJson());
         modelBuilder.Entity<VariantEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
         modelBuilder.Entity<UserCardEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
+        modelBuilder.Entity<SerialSubscriptionEntity>().HasMany(x => x.LineItems).WithOne().HasForeignKey(x => x.SubscriptionId);
         var invoice = modelBuilder.Entity<ReaderInvoiceEntity>();
         invoice.HasMany(x => x.Transactions).WithOne().HasForeignKey(x => x.InvoiceId);
         invoice.HasMany(x => x.Adjustments).WithOne().HasForeignKey(x => x.InvoiceId);
@@ -101,6 +103,11 @@ public static class TenantStore
         db.RemoveRange(rows);
         await db.SaveChangesAsync(cancellationToken);
     }
+
+    public static Pagination<TOut> Select<TIn, TOut>(this Pagination<TIn> page, Func<TIn, TOut> map) => new()
+    {
+        Content = page.Content.Select(map).ToList(), TotalRecords = page.TotalRecords, CurrentPage = page.CurrentPage, PageSize = page.PageSize
+    };
 
     /// <summary>Copies every property of the model's own type onto the row that extends it.</summary>
     public static T Fill<T, TModel>(this T row, TModel model) where T : TModel

@@ -1,5 +1,3 @@
-using System.Globalization;
-using ClosedXML.Excel;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.SLibrary.Business.ResPartner.UserCard;
@@ -80,33 +78,15 @@ public class UserCardExcelImportService(SLibraryDbContext db, IUserCardServices 
         db.Rows<CardImportRowEntity>(applicationId).Where(x => x.BatchId == batchId
             && (status == null || (status == "valid") == (x.Message == null))).OrderBy(x => x.RowNumber);
 
-    private static List<CardImportRowEntity> ReadRows(byte[] content)
-    {
-        XLWorkbook workbook;
-        try { workbook = new XLWorkbook(new MemoryStream(content)); }
-        catch (Exception) { throw new ArgumentException("InvalidExcelFile"); }
-        using (workbook)
-            return workbook.Worksheet(1).RowsUsed().Skip(1).Select(line =>
+    private static List<CardImportRowEntity> ReadRows(byte[] content) =>
+        ExcelSheet.Read(new MemoryStream(content), line =>
+        {
+            string Text(int column) => line.Cell(column).GetString().Trim();
+            var dated = ExcelSheet.TryDate(line.Cell(3), out var birthDate) & ExcelSheet.TryDate(line.Cell(6), out var expiryDate);
+            return new CardImportRowEntity
             {
-                string Text(int column) => line.Cell(column).GetString().Trim();
-                var row = new CardImportRowEntity
-                {
-                    RowNumber = line.RowNumber(), Code = Text(1), FullName = Text(2), Email = Text(4), Phone = Text(5)
-                };
-                row.BirthDate = Date(line.Cell(3), row);
-                row.ExpiryDate = Date(line.Cell(6), row);
-                return row;
-            }).ToList();
-    }
-
-    /// <summary>A date cell, or text as dd/MM/yyyy or yyyy-MM-dd; anything else marks the row.</summary>
-    private static DateTime? Date(IXLCell cell, CardImportRowEntity row)
-    {
-        if (cell.IsEmpty()) return null;
-        if (cell.DataType == XLDataType.DateTime) return cell.GetDateTime();
-        if (DateTime.TryParseExact(cell.GetString().Trim(), ["dd/MM/yyyy", "yyyy-MM-dd"], CultureInfo.InvariantCulture,
-                DateTimeStyles.None, out var date)) return date;
-        row.Message = "InvalidDate";
-        return null;
-    }
+                RowNumber = line.RowNumber(), Code = Text(1), FullName = Text(2), Email = Text(4), Phone = Text(5),
+                BirthDate = birthDate, ExpiryDate = expiryDate, Message = dated ? null : "InvalidDate"
+            };
+        });
 }

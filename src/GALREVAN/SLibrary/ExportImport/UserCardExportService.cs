@@ -1,3 +1,4 @@
+using System.Globalization;
 using ClosedXML.Excel;
 using GALREVAN.SLibrary.Business.CardTemplate;
 using GALREVAN.SLibrary.Business.CardTemplate.Models;
@@ -34,6 +35,25 @@ namespace GALREVAN.SLibrary.ExportImport.Business
             var stream = new MemoryStream();
             workbook.SaveAs(stream);
             return stream;
+        }
+
+        /// <summary>The rows after the header of an uploaded .xlsx's first sheet; what is no workbook is refused.</summary>
+        public static List<T> Read<T>(Stream content, Func<IXLRow, T> read)
+        {
+            XLWorkbook workbook;
+            try { workbook = new XLWorkbook(content); }
+            catch (Exception) { throw new ArgumentException("InvalidExcelFile"); }
+            using (workbook)
+                return workbook.Worksheet(1).RowsUsed().Skip(1).Select(read).ToList();
+        }
+
+        /// <summary>A date cell, or text as dd/MM/yyyy or yyyy-MM-dd (null when empty); false for anything else.</summary>
+        public static bool TryDate(IXLCell cell, out DateTime? date)
+        {
+            date = cell.IsEmpty() ? null : cell.DataType == XLDataType.DateTime ? cell.GetDateTime()
+                : DateTime.TryParseExact(cell.GetString().Trim(), ["dd/MM/yyyy", "yyyy-MM-dd"], CultureInfo.InvariantCulture,
+                    DateTimeStyles.None, out var parsed) ? parsed : null;
+            return date != null || cell.IsEmpty();
         }
     }
 }
