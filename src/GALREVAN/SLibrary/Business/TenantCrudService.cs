@@ -24,11 +24,11 @@ public abstract class TenantCrudService<TEntity, TModel, TQuery>(
     protected SLibraryDbContext Db { get; } = db;
 
     public Task<List<TEntity>> GetAllAsync(Guid applicationId, CancellationToken cancellationToken) =>
-        Db.Rows<TEntity>(applicationId).OrderByDescending(x => x.CreatedAt).ToListAsync(cancellationToken);
+        Db.Rows<TEntity>(applicationId).OrderByDescending(x => x.Audit.CreatedAt).ToListAsync(cancellationToken);
 
     public Task<Pagination<TEntity>> FilterAsync(Guid applicationId, TQuery query, CancellationToken cancellationToken) =>
         Db.Rows<TEntity>(applicationId).WhereKeyword(query?.Keyword, keywordFields)
-            .OrderByDescending(x => x.CreatedAt).ToPaginationAsync(query);
+            .OrderByDescending(x => x.Audit.CreatedAt).ToPaginationAsync(query);
 
     public Task<TEntity> GetByIdAsync(Guid applicationId, Guid id, CancellationToken cancellationToken) =>
         Db.FindOrThrowAsync<TEntity>(applicationId, id, notFound, cancellationToken);

@@ -8,10 +8,7 @@ namespace GALREVAN.SLibrary.Entities.Node
     public class FilenetRecordEntity : FilenetRecordRequestModel, ITenantEntity, IAuditedEntity
     {
         public Guid ApplicationId { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public Guid? UpdatedBy { get; set; }
-        public DateTime? UpdatedAt { get; set; }
+        public AuditInfo Audit { get; set; } = new();
     }
 }
 
@@ -21,10 +18,7 @@ namespace GALREVAN.SLibrary.Entities.CollectionManager
     {
         public Guid Id { get; set; }
         public Guid ApplicationId { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public Guid? UpdatedBy { get; set; }
-        public DateTime? UpdatedAt { get; set; }
+        public AuditInfo Audit { get; set; } = new();
     }
 
     /// <summary>One record (node) in one collection.</summary>
@@ -50,10 +44,7 @@ namespace GALREVAN.SLibrary.Entities.Node
         /// <summary>The library the copy belongs to, where transfers bring it back.</summary>
         public Guid? HomeLibraryId { get; set; }
         public VariantStatus Status { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public Guid? UpdatedBy { get; set; }
-        public DateTime? UpdatedAt { get; set; }
+        public AuditInfo Audit { get; set; } = new();
     }
 
     public class VariantBatchEntity : VariantBatchRequestModel, ITenantEntity, IAuditedEntity
@@ -64,9 +55,6 @@ namespace GALREVAN.SLibrary.Entities.Node
         /// <summary>How many copies the job has made so far.</summary>
         public int Created { get; set; }
         public string Message { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public Guid? UpdatedBy { get; set; }
-        public DateTime? UpdatedAt { get; set; }
+        public AuditInfo Audit { get; set; } = new();
     }
 }

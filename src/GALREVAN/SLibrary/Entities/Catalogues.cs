@@ -8,10 +8,7 @@ namespace GALREVAN.SLibrary.Entities.FrequencyDefinitions
     {
         public Guid Id { get; set; }
         public Guid ApplicationId { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public Guid? UpdatedBy { get; set; }
-        public DateTime? UpdatedAt { get; set; }
+        public AuditInfo Audit { get; set; } = new();
     }
 }
 
@@ -21,10 +18,7 @@ namespace GALREVAN.SLibrary.Entities.NumberingPatterns
     {
         public Guid Id { get; set; }
         public Guid ApplicationId { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public Guid? UpdatedBy { get; set; }
-        public DateTime? UpdatedAt { get; set; }
+        public AuditInfo Audit { get; set; } = new();
     }
 }
 

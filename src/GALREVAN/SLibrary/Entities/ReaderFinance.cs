@@ -25,10 +25,7 @@ public class ReaderPaymentTypeEntity : ReaderPaymentTypeUpsertRequest, ITenantEn
 {
     public Guid Id { get; set; }
     public Guid ApplicationId { get; set; }
-    public Guid? CreatedBy { get; set; }
-    public DateTime CreatedAt { get; set; }
-    public Guid? UpdatedBy { get; set; }
-    public DateTime? UpdatedAt { get; set; }
+    public AuditInfo Audit { get; set; } = new();
 }
 
 public class ReaderInvoiceEntity : ReaderPaymentInvoiceCreateRequest, ITenantEntity, IAuditedEntity
@@ -43,10 +40,7 @@ public class ReaderInvoiceEntity : ReaderPaymentInvoiceCreateRequest, ITenantEnt
     public decimal Due => Status is InvoiceStatus.Cancelled or InvoiceStatus.Refunded ? 0 : Amount - AdjustedAmount - PaidAmount;
     public List<ReaderFinanceTransactionEntity> Transactions { get; set; } = [];
     public List<ReaderInvoiceAdjustmentEntity> Adjustments { get; set; } = [];
-    public Guid? CreatedBy { get; set; }
-    public DateTime CreatedAt { get; set; }
-    public Guid? UpdatedBy { get; set; }
-    public DateTime? UpdatedAt { get; set; }
+    public AuditInfo Audit { get; set; } = new();
 }
 
 /// <summary>A payment or refund of an invoice, or a movement of a reader's deposit.</summary>
@@ -63,21 +57,15 @@ public class ReaderFinanceTransactionEntity : ITenantEntity, IAuditedEntity
     public bool FromDeposit { get; set; }
     public bool IsVoided { get; set; }
     public string Note { get; set; }
-    public Guid? CreatedBy { get; set; }
-    public DateTime CreatedAt { get; set; }
-    public Guid? UpdatedBy { get; set; }
-    public DateTime? UpdatedAt { get; set; }
+    public AuditInfo Audit { get; set; } = new();
 }
 
-/// <summary>A proposed reduction of an invoice; it counts once approved (UpdatedBy is the approver).</summary>
+/// <summary>A proposed reduction of an invoice; it counts once approved (its last updater approved it).</summary>
 public class ReaderInvoiceAdjustmentEntity : ReaderAdjustmentCreateRequest, ITenantEntity, IAuditedEntity
 {
     public Guid Id { get; set; }
     public Guid ApplicationId { get; set; }
     public Guid InvoiceId { get; set; }
     public bool IsApproved { get; set; }
-    public Guid? CreatedBy { get; set; }
-    public DateTime CreatedAt { get; set; }
-    public Guid? UpdatedBy { get; set; }
-    public DateTime? UpdatedAt { get; set; }
+    public AuditInfo Audit { get; set; } = new();
 }

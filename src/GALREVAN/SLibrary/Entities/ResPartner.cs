@@ -10,10 +10,7 @@ public class UserCardEntity : UserCardRequestModel, ITenantEntity, IAuditedEntit
     public Guid ApplicationId { get; set; }
     /// <summary>Where the card's photo is stored.</summary>
     public string PhotoPath { get; set; }
-    public Guid? CreatedBy { get; set; }
-    public DateTime CreatedAt { get; set; }
-    public Guid? UpdatedBy { get; set; }
-    public DateTime? UpdatedAt { get; set; }
+    public AuditInfo Audit { get; set; } = new();
 }
 
 public class PhotoImportBatchEntity : ITenantEntity

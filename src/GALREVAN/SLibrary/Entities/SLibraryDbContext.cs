@@ -48,10 +48,16 @@ public interface ITenantEntity
 /// <summary>A row that records who made it and who changed it last.</summary>
 public interface IAuditedEntity
 {
-    Guid? CreatedBy { get; set; }
-    DateTime CreatedAt { get; set; }
-    Guid? UpdatedBy { get; set; }
-    DateTime? UpdatedAt { get; set; }
+    AuditInfo Audit { get; set; }
+}
+
+[Owned]
+public class AuditInfo
+{
+    public Guid? CreatedBy { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public Guid? UpdatedBy { get; set; }
+    public DateTime? UpdatedAt { get; set; }
 }
 
 /// <summary>What the list, get, save and delete services do alike.</summary>
@@ -73,8 +79,7 @@ public static class TenantStore
         row.ApplicationId = applicationId;
         if (row is IAuditedEntity audited)
         {
-            audited.CreatedBy = actorId;
-            audited.CreatedAt = DateTime.UtcNow;
+            audited.Audit = new AuditInfo { CreatedBy = actorId, CreatedAt = DateTime.UtcNow };
         }
         db.Add(row);
         await db.SaveChangesAsync(cancellationToken);
@@ -87,8 +92,7 @@ public static class TenantStore
     {
         if (row is IAuditedEntity audited)
         {
-            audited.UpdatedBy = actorId;
-            audited.UpdatedAt = DateTime.UtcNow;
+            (audited.Audit.UpdatedBy, audited.Audit.UpdatedAt) = (actorId, DateTime.UtcNow);
         }
         await db.SaveChangesAsync(cancellationToken);
         return row;

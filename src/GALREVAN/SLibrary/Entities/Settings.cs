@@ -8,10 +8,7 @@ namespace GALREVAN.SLibrary.Entities.CardTemplate
         public Guid Id { get; set; }
         public Guid ApplicationId { get; set; }
         public CardTemplateStatus Status { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public Guid? UpdatedBy { get; set; }
-        public DateTime? UpdatedAt { get; set; }
+        public AuditInfo Audit { get; set; } = new();
     }
 }
 
@@ -21,9 +18,6 @@ namespace GALREVAN.SLibrary.Entities.SercurityServices
     {
         public Guid Id { get; set; }
         public Guid ApplicationId { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public Guid? UpdatedBy { get; set; }
-        public DateTime? UpdatedAt { get; set; }
+        public AuditInfo Audit { get; set; } = new();
     }
 }

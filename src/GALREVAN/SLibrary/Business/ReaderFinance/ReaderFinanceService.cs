@@ -84,7 +84,7 @@ public class ReaderFinanceService(SLibraryDbContext db) : IReaderFinanceService
     public Task<Pagination<ReaderInvoiceEntity>> ListInvoicesAsync(Guid applicationId, ReaderPaymentInvoiceQuery query) =>
         db.Rows<ReaderInvoiceEntity>(applicationId)
             .Where(x => (query.ReaderId == null || x.ReaderId == query.ReaderId) && (query.Status == null || x.Status == query.Status))
-            .OrderByDescending(x => x.CreatedAt).ToPaginationAsync(query);
+            .OrderByDescending(x => x.Audit.CreatedAt).ToPaginationAsync(query);
 
     public async Task<ReaderInvoiceEntity> GetInvoiceAsync(Guid applicationId, Guid id) =>
         await db.Rows<ReaderInvoiceEntity>(applicationId).Include(x => x.Transactions).Include(x => x.Adjustments)
@@ -158,7 +158,7 @@ public class ReaderFinanceService(SLibraryDbContext db) : IReaderFinanceService
     }
 
     public Task<List<ReaderFinanceTransactionEntity>> ListDepositTransactionsAsync(Guid applicationId, Guid readerId) =>
-        DepositRows(applicationId, readerId).OrderByDescending(x => x.CreatedAt).ToListAsync();
+        DepositRows(applicationId, readerId).OrderByDescending(x => x.Audit.CreatedAt).ToListAsync();
 
     public async Task<ReaderFinanceTransactionEntity> TopUpDepositAsync(Guid applicationId, Guid readerId, ReaderDepositTopUpRequest request, Guid userId) =>
         await MoveDepositAsync(applicationId, readerId, FinanceTransactionKind.DepositTopUp, request, userId, decimal.MaxValue);

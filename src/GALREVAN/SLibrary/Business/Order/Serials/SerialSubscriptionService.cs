@@ -200,9 +200,6 @@ namespace GALREVAN.SLibrary.Entities
     public class SerialSubscriptionEntity : SerialSubscriptionModel, ITenantEntity, IAuditedEntity
     {
         public Guid ApplicationId { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public Guid? UpdatedBy { get; set; }
-        public DateTime? UpdatedAt { get; set; }
+        public AuditInfo Audit { get; set; } = new();
     }
 }
