@@ -21,7 +21,6 @@ namespace GALREVAN.FileManagementService.Entities
 {
     public class FileMetadata
     {
-        /// <summary>Where the stored file lies, relative to the program's base directory.</summary>
         public string FilePath { get; set; }
     }
 
@@ -42,8 +41,6 @@ namespace GALREVAN.FileManagementService.Entities
     public class FileEntity
     {
         public Guid Id { get; set; }
-        public Guid ApplicationId { get; set; }
-        public string Name { get; set; }
         public Guid? ParentId { get; set; }
         public string Type { get; set; }
         public NodeTypeEnum NodeTypeObj { get; set; }
@@ -54,7 +51,6 @@ namespace GALREVAN.FileManagementService.Entities
 
 namespace GALREVAN.FileManagementService.Models
 {
-    /// <summary>A keyword search over files and records, paged.</summary>
     public class FileSearchQueryModel : PaginationRequest
     {
         public string Keyword { get; set; }
@@ -74,7 +70,6 @@ namespace GALREVAN.FileManagementService.Business
     {
         Task<NodeEntity> FindAsync(Guid applicationId, Guid id);
 
-        /// <summary>Every node below the given one, at any depth.</summary>
         Task<List<NodeEntity>> GetDescendants(Guid applicationId, Guid id);
 
         Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query);

@@ -13,7 +13,6 @@ using Microsoft.Extensions.Logging;
 
 namespace GALREVAN.Framework.Business
 {
-    /// <summary>The signed-in caller; plain properties, so Hangfire can serialize it into a job.</summary>
     public class RequestUser
     {
         public Guid ApplicationId { get; set; }
@@ -32,7 +31,6 @@ namespace GALREVAN.Framework.Common
         public int PageSize { get; set; }
     }
 
-    /// <summary>The paging fields every paged query model shares.</summary>
     public class PaginationRequest
     {
         public int CurrentPage { get; set; } = 1;

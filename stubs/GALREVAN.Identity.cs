@@ -24,7 +24,6 @@ namespace GALREVAN.Identity.Business.Authentication
     public class TokenModel
     {
         public string Token { get; set; }
-        public DateTime ExpiresAt { get; set; }
     }
 
     public interface IAuthenticationResponseService
@@ -51,17 +50,16 @@ namespace GALREVAN.Identity.Business.Authentication
             foreach (var (type, value) in extraClaims ?? [])
                 claims.AddRange(value.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(v => new Claim(type, v.Trim())));
 
-            var expiresAt = DateTime.UtcNow.AddMinutes(configuration.GetValue("Jwt:ExpiryMinutes", 480));
             var token = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
             {
                 Subject = new ClaimsIdentity(claims),
                 Issuer = configuration["Jwt:Issuer"],
                 Audience = configuration["Jwt:Audience"],
-                Expires = expiresAt,
+                Expires = DateTime.UtcNow.AddMinutes(configuration.GetValue("Jwt:ExpiryMinutes", 480)),
                 SigningCredentials = new SigningCredentials(
                     new SymmetricSecurityKey(Encoding.UTF8.GetBytes(configuration["Jwt:Key"])), SecurityAlgorithms.HmacSha256)
             });
-            return Task.FromResult(new TokenModel { Token = token, ExpiresAt = expiresAt });
+            return Task.FromResult(new TokenModel { Token = token });
         }
     }
 }

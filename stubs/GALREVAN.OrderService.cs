@@ -9,25 +9,7 @@ using Microsoft.EntityFrameworkCore;
 namespace GALREVAN.BaseService.Entities.Interfaces
 {
     /// <summary>One line of an order: here, one copy lent to one reader.</summary>
-    public interface ILineItem
-    {
-        Guid Id { get; set; }
-        Guid ApplicationId { get; set; }
-        Guid OrderId { get; set; }
-        string CustomerId { get; set; }
-        Guid VariantId { get; set; }
-        string VariantCode { get; set; }
-        Guid? CirculationPolicyId { get; set; }
-        string Status { get; set; }
-        DateTime BorrowedAt { get; set; }
-        DateTime DueAt { get; set; }
-        DateTime? ReturnedAt { get; set; }
-        int RenewalCount { get; set; }
-        bool IsOnSite { get; set; }
-        Guid? CreatedBy { get; set; }
-        Guid? UpdatedBy { get; set; }
-        DateTime? UpdatedAt { get; set; }
-    }
+    public interface ILineItem;
 }
 
 namespace GALREVAN.OrderService.Entities

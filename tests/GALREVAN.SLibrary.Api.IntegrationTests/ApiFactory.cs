@@ -93,6 +93,14 @@ public static class Http
     public static async Task<Guid> Policy(this HttpClient client, int loanDays = 14, int maxRenewals = 2) =>
         (Guid)(await client.Post("/v1/circulation-policies", new { name = "Policy", loanDays, maxRenewals, renewalDays = 3 }).Data())["id"];
 
+    /// <summary>A form with the file and any other fields.</summary>
+    public static MultipartFormDataContent Upload(string name, byte[] bytes, params (string Field, string Value)[] fields)
+    {
+        var form = new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", name } };
+        foreach (var (field, value) in fields) form.Add(new StringContent(value), field);
+        return form;
+    }
+
     public static Task<HttpResponseMessage> Post(this HttpClient client, string url, object body) => client.PostAsJsonAsync(url, body);
     public static Task<HttpResponseMessage> Put(this HttpClient client, string url, object body) => client.PutAsJsonAsync(url, body);
 

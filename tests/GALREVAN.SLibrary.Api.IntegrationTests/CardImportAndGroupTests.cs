@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using ClosedXML.Excel;
 
 namespace GALREVAN.SLibrary.Api.IntegrationTests;
@@ -7,12 +6,6 @@ namespace GALREVAN.SLibrary.Api.IntegrationTests;
 public class CardImportAndGroupTests(ApiFactory factory) : IClassFixture<ApiFactory>
 {
     private const string Url = "/v1/user-cards/excel-import";
-
-    private static MultipartFormDataContent Form(string name, byte[] bytes, Guid library) => new()
-    {
-        { new ByteArrayContent(bytes) { Headers = { ContentType = new MediaTypeHeaderValue("application/octet-stream") } }, "file", name },
-        { new StringContent(library.ToString()), "libraryId" }
-    };
 
     [Fact]
     public async Task A_filled_template_is_checked_and_its_good_rows_confirmed_once()
@@ -28,7 +21,7 @@ public class CardImportAndGroupTests(ApiFactory factory) : IClassFixture<ApiFact
         workbook.SaveAs(file);
         var library = Guid.NewGuid();
 
-        var batch = await client.PostAsync($"{Url}/validate", Form("cards.xlsx", file.ToArray(), library)).Data();
+        var batch = await client.PostAsync($"{Url}/validate", Http.Upload("cards.xlsx", file.ToArray(), ("libraryId", library.ToString()))).Data();
         Assert.Equal((3, 2, 1), ((int)batch["total"], (int)batch["valid"], (int)batch["invalid"]));
         var invalid = await client.GetAsync($"{Url}/{batch["id"]}/rows?status=invalid").Data();
         Assert.Equal("InvalidDate", (string)invalid["content"][0]["message"]);
@@ -41,7 +34,7 @@ public class CardImportAndGroupTests(ApiFactory factory) : IClassFixture<ApiFact
         Assert.Equal(2, (int)cards["totalRecords"]);
         Assert.Equal(library.ToString(), (string)cards["content"][0]["libraryId"]);
         Assert.Equal("ImportBatchNotFound", await factory.Client().InNewApplication().GetAsync($"{Url}/{batch["id"]}").Refusal());
-        Assert.StartsWith("Chọn file .xlsx", await client.PostAsync($"{Url}/validate", Form("cards.csv", [1], library)).Refusal());
+        Assert.StartsWith("Chọn file .xlsx", await client.PostAsync($"{Url}/validate", Http.Upload("cards.csv", [1], ("libraryId", library.ToString()))).Refusal());
     }
 
     [Fact]

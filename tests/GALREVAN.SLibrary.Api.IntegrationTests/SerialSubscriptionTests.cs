@@ -26,8 +26,7 @@ public class SerialSubscriptionTests(ApiFactory factory) : IClassFixture<ApiFact
                 (workbook.Worksheets.FirstOrDefault() ?? workbook.AddWorksheet()).Cell(r + 1, c + 1).Value = XLCellValue.FromObject(rows[r][c]);
         var sheet = new MemoryStream();
         workbook.SaveAs(sheet);
-        var form = new MultipartFormDataContent { { new ByteArrayContent(sheet.ToArray()), "file", "issues.xlsx" } };
-        var imported = await client.PostAsync("/v2/serial-subscription/file-import/issues", form).Data();
+        var imported = await client.PostAsync("/v2/serial-subscription/file-import/issues", Http.Upload("issues.xlsx", sheet.ToArray())).Data();
         Assert.Equal((2, "SerialSubscriptionNotFound"), ((int)imported["taken"], (string)imported["refused"]["4"]));
 
         await client.Post("/v1/serial-subscription/issues/publish", new { id = issues[0]["id"] }).Data();

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Net.Http.Headers;
 using ClosedXML.Excel;
 using PdfSharpCore.Pdf.IO;
 using SixLabors.ImageSharp;
@@ -12,9 +11,6 @@ public class UserCardTests(ApiFactory factory) : IClassFixture<ApiFactory>
     private const string Url = "/v1/user-cards";
 
     private static int Pages(byte[] pdf) => PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import).PageCount;
-
-    private static MultipartFormDataContent Upload(string name, byte[] bytes) =>
-        new() { { new ByteArrayContent(bytes) { Headers = { ContentType = new MediaTypeHeaderValue("application/octet-stream") } }, "file", name } };
 
     [Fact]
     public async Task Cards_are_saved_filtered_read_updated_deleted_and_printed()
@@ -70,7 +66,7 @@ public class UserCardTests(ApiFactory factory) : IClassFixture<ApiFactory>
                 await using (var entry = archive.CreateEntry(name).Open())
                     await entry.WriteAsync(png.ToArray());
 
-        var batch = await client.PostAsync($"{Url}/photo-import/validate", Upload("photos.zip", zip.ToArray())).Data();
+        var batch = await client.PostAsync($"{Url}/photo-import/validate", Http.Upload("photos.zip", zip.ToArray())).Data();
         Assert.Equal((2, 1, 1), ((int)batch["totalImages"], (int)batch["matched"], (int)batch["unmatched"]));
         await CopyTests.Poll(() => client.GetAsync($"{Url}/photo-import/{batch["id"]}").Data(), b => (string)b["status"] == "Done");
         Assert.NotNull((string)(await client.GetAsync($"{Url}/{card}").Data())["photoPath"]);
@@ -79,6 +75,6 @@ public class UserCardTests(ApiFactory factory) : IClassFixture<ApiFactory>
 
         using var report = new XLWorkbook(new MemoryStream(await client.GetByteArrayAsync($"{Url}/photo-import/{batch["id"]}/result-report")));
         Assert.Equal("Đã nhập", report.Worksheet(1).Cell(2, 3).GetString());
-        Assert.StartsWith("Tệp tải lên", await client.PostAsync($"{Url}/photo-import/validate", Upload("photos.txt", [1, 2])).Refusal());
+        Assert.StartsWith("Tệp tải lên", await client.PostAsync($"{Url}/photo-import/validate", Http.Upload("photos.txt", [1, 2])).Refusal());
     }
 }

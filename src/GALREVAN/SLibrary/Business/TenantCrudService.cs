@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.SLibrary.Business;
 
-/// <summary>A paged query with a keyword.</summary>
 public class KeywordQueryModel : PaginationRequest
 {
     public string Keyword { get; set; }

@@ -21,7 +21,6 @@ namespace GALREVAN.SLibrary.Entities.CollectionManager
         public AuditInfo Audit { get; set; } = new();
     }
 
-    /// <summary>One record (node) in one collection.</summary>
     public class CollectionNodeMapEntity : ITenantEntity
     {
         public Guid Id { get; set; }
@@ -52,7 +51,6 @@ namespace GALREVAN.SLibrary.Entities.Node
         public Guid Id { get; set; }
         public Guid ApplicationId { get; set; }
         public VariantBatchStatus Status { get; set; }
-        /// <summary>How many copies the job has made so far.</summary>
         public int Created { get; set; }
         public string Message { get; set; }
         public AuditInfo Audit { get; set; } = new();

@@ -8,7 +8,6 @@ namespace GALREVAN.SLibrary.Entities.ResPartner;
 public class UserCardEntity : UserCardRequestModel, ITenantEntity, IAuditedEntity
 {
     public Guid ApplicationId { get; set; }
-    /// <summary>Where the card's photo is stored.</summary>
     public string PhotoPath { get; set; }
     public AuditInfo Audit { get; set; } = new();
 }
@@ -44,7 +43,6 @@ public class CardImportBatchEntity : ITenantEntity
 {
     public Guid Id { get; set; }
     public Guid ApplicationId { get; set; }
-    /// <summary>The library the cards are made in.</summary>
     public Guid LibraryId { get; set; }
     public string FileName { get; set; }
     public int Total { get; set; }

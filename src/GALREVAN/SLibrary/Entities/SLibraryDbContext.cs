@@ -23,6 +23,7 @@ public class SLibraryDbContext(DbContextOptions<SLibraryDbContext> options) : Db
         modelBuilder.Entity<OrderLineItemEntity>();
         modelBuilder.Entity<NodeEntity>().OwnsOne(x => x.FileMetadataObject, metadata => metadata.ToJson());
         modelBuilder.Entity<BookAcquisitionOrderEntity>().OwnsMany(x => x.Lines, lines => lines.ToJson());
+        modelBuilder.Entity<TransferOrderEntity>().OwnsMany(x => x.Items, items => items.ToJson());
         modelBuilder.Entity<VariantEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
         modelBuilder.Entity<UserCardEntity>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
         modelBuilder.Entity<SerialSubscriptionEntity>().HasMany(x => x.LineItems).WithOne().HasForeignKey(x => x.SubscriptionId);
@@ -60,7 +61,6 @@ public class AuditInfo
     public DateTime? UpdatedAt { get; set; }
 }
 
-/// <summary>What the list, get, save and delete services do alike.</summary>
 public static class TenantStore
 {
     public static IQueryable<T> Rows<T>(this DbContext db, Guid applicationId) where T : class, ITenantEntity =>
@@ -71,7 +71,6 @@ public static class TenantStore
         await db.Rows<T>(applicationId).FirstOrDefaultAsync(x => x.Id == id, cancellationToken)
         ?? throw new ArgumentException(notFound);
 
-    /// <summary>Adds the row to the application with a new id and saves it.</summary>
     public static async Task<T> InsertAsync<T>(this DbContext db, Guid applicationId, T row, Guid? actorId = null,
         CancellationToken cancellationToken = default) where T : class, ITenantEntity
     {
@@ -86,7 +85,6 @@ public static class TenantStore
         return row;
     }
 
-    /// <summary>Saves changes made to the row, recording the actor on an audited row.</summary>
     public static async Task<T> UpdateAsync<T>(this DbContext db, T row, Guid? actorId = null,
         CancellationToken cancellationToken = default) where T : class
     {

@@ -5,7 +5,6 @@ public class UserSessionEntity : ITenantEntity
     public Guid Id { get; set; }
     public Guid ApplicationId { get; set; }
     public Guid UserId { get; set; }
-    /// <summary>The token's sid.</summary>
     public Guid SessionId { get; set; }
     public DateTime ExpiresAt { get; set; }
     /// <summary>Closed for the user, whatever its expiry.</summary>

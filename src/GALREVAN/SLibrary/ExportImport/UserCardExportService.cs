@@ -24,7 +24,6 @@ namespace GALREVAN.SLibrary.ExportImport.Business
 {
     public static class ExcelSheet
     {
-        /// <summary>An .xlsx with one sheet: the header row, then a row per entry.</summary>
         public static MemoryStream Write(IEnumerable<string> header, IEnumerable<IEnumerable<object>> rows)
         {
             using var workbook = new XLWorkbook();

@@ -5,7 +5,6 @@ using GALREVAN.SLibrary.Entities.BookAcquisitionOrder;
 
 namespace GALREVAN.SLibrary.Business.BookAcquisitionOrder.Models
 {
-    /// <summary>An order of books from a supplier.</summary>
     public class BookAcquisitionOrderRequest
     {
         public string Code { get; set; }

@@ -13,7 +13,6 @@ namespace GALREVAN.SLibrary.Business.CardTemplate.Models
         Archived
     }
 
-    /// <summary>How the printed reader card looks.</summary>
     public class CardTemplateRequestModel
     {
         public string Name { get; set; }
@@ -52,39 +51,33 @@ namespace GALREVAN.SLibrary.Business.CardTemplate
         {
             if (templateId == null)
                 return await db.InsertAsync(applicationId, new CardTemplateEntity().Fill(model), actor.UserId);
-            var template = await Movable(applicationId, templateId.Value, Archived, CardTemplateStatus.Draft, CardTemplateStatus.Published);
-            return await db.UpdateAsync(template.Fill(model), actor.UserId);
+            var template = await GetByIdAsync(applicationId, templateId.Value);
+            return template.Status == CardTemplateStatus.Archived
+                ? throw new ArgumentException(Archived) : await db.UpdateAsync(template.Fill(model), actor.UserId);
         }
 
         public async Task<CardTemplateEntity> PublishAsync(Guid applicationId, Guid templateId)
         {
-            var template = await Movable(applicationId, templateId, Archived, CardTemplateStatus.Draft, CardTemplateStatus.Published);
             foreach (var published in await db.Rows<CardTemplateEntity>(applicationId)
                          .Where(x => x.Status == CardTemplateStatus.Published).ToListAsync())
                 published.Status = CardTemplateStatus.Draft;
-            template.Status = CardTemplateStatus.Published;
-            return await db.UpdateAsync(template);
+            return await MoveAsync(applicationId, templateId, CardTemplateStatus.Published, Archived, CardTemplateStatus.Draft);
         }
 
-        public async Task<CardTemplateEntity> UnpublishAsync(Guid applicationId, Guid templateId)
-        {
-            var template = await Movable(applicationId, templateId, "CardTemplateNotPublished", CardTemplateStatus.Published);
-            template.Status = CardTemplateStatus.Draft;
-            return await db.UpdateAsync(template);
-        }
+        public Task<CardTemplateEntity> UnpublishAsync(Guid applicationId, Guid templateId) =>
+            MoveAsync(applicationId, templateId, CardTemplateStatus.Draft, "CardTemplateNotPublished", CardTemplateStatus.Published);
 
-        public async Task<CardTemplateEntity> ArchiveAsync(Guid applicationId, Guid templateId)
-        {
-            var template = await Movable(applicationId, templateId, Archived, CardTemplateStatus.Draft, CardTemplateStatus.Published);
-            template.Status = CardTemplateStatus.Archived;
-            return await db.UpdateAsync(template);
-        }
+        public Task<CardTemplateEntity> ArchiveAsync(Guid applicationId, Guid templateId) =>
+            MoveAsync(applicationId, templateId, CardTemplateStatus.Archived, Archived, CardTemplateStatus.Draft, CardTemplateStatus.Published);
 
-        /// <summary>The template, when its status is one of those the move starts from.</summary>
-        private async Task<CardTemplateEntity> Movable(Guid applicationId, Guid templateId, string refusal, params CardTemplateStatus[] from)
+        /// <summary>Moves the template to a status, when its status is one of those the move starts from.</summary>
+        private async Task<CardTemplateEntity> MoveAsync(Guid applicationId, Guid templateId, CardTemplateStatus to, string refusal,
+            params CardTemplateStatus[] from)
         {
             var template = await GetByIdAsync(applicationId, templateId);
-            return from.Contains(template.Status) ? template : throw new ArgumentException(refusal);
+            if (!from.Contains(template.Status)) throw new ArgumentException(refusal);
+            template.Status = to;
+            return await db.UpdateAsync(template);
         }
     }
 }

@@ -117,7 +117,6 @@ namespace GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes
             return removed.Count;
         }
 
-        /// <summary>The collection's mappings; an unknown collection is refused.</summary>
         private async Task<IQueryable<CollectionNodeMapEntity>> Mappings(Guid applicationId, Guid collectionId)
         {
             await collections.GetByIdAsync(applicationId, collectionId);

@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.SLibrary.Business.Order
 {
-    /// <summary>The statuses of a loan (an order line item).</summary>
     public static class LoanStatus
     {
         public const string Borrowing = "borrowing";
@@ -27,9 +26,7 @@ namespace GALREVAN.SLibrary.Business.Order
         public string Command { get; set; }
         /// <summary>The reader: the reader card's id as text.</summary>
         public string CustomerId { get; set; }
-        /// <summary>The codes of the copies to lend.</summary>
         public List<string> VariantCodes { get; set; } = [];
-        /// <summary>The loans to return or renew.</summary>
         public List<Guid> LineItemIds { get; set; } = [];
         public Guid? CirculationPolicyId { get; set; }
     }
@@ -67,7 +64,6 @@ namespace GALREVAN.SLibrary.Business.Order
 
     public class LibraryReturnService(SLibraryDbContext db, IOrderLineItemRepository lineItems)
     {
-        /// <summary>Returns the loans and puts their copies back on the shelf.</summary>
         public async Task<List<OrderLineItemEntity>> ReturnAsync(CommandLineItemModel model, Guid applicationId, RequestUser user)
         {
             var items = await db.OpenLoansAsync(applicationId, model.LineItemIds);

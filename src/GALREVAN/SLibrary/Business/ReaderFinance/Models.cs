@@ -18,7 +18,6 @@ public class ReaderPaymentInvoiceQuery : PaginationRequest
 
 public class ReaderPaymentInvoiceCreateRequest
 {
-    /// <summary>The reader card's id.</summary>
     public Guid ReaderId { get; set; }
     /// <summary>Such as "fine", "loss" or "fee".</summary>
     public string Kind { get; set; }

@@ -43,13 +43,13 @@ public class ReaderFinanceService(SLibraryDbContext db) : IReaderFinanceService
     public async Task<ReaderFinancialSummaryModel> GetFinancialSummaryAsync(Guid applicationId, Guid readerId)
     {
         var invoices = await db.Rows<ReaderInvoiceEntity>(applicationId).Where(x => x.ReaderId == readerId).ToListAsync();
-        var (balance, held) = await DepositAsync(applicationId, readerId);
+        var (balance, held, free) = await DepositAsync(applicationId, readerId);
         return new ReaderFinancialSummaryModel
         {
             TotalInvoiced = invoices.Where(x => x.Status != InvoiceStatus.Cancelled).Sum(x => x.Amount),
             TotalPaid = invoices.Where(x => x.Status != InvoiceStatus.Refunded).Sum(x => x.PaidAmount),
             TotalDue = invoices.Sum(x => x.Due),
-            DepositBalance = balance, DepositHeld = held, DepositFree = balance - held
+            DepositBalance = balance, DepositHeld = held, DepositFree = free
         };
     }
 
@@ -100,8 +100,7 @@ public class ReaderFinanceService(SLibraryDbContext db) : IReaderFinanceService
         var invoice = await PayableAsync(applicationId, id, request.Amount);
         if (request.UseDeposit)
         {
-            var (balance, held) = await DepositAsync(applicationId, invoice.ReaderId);
-            if (balance - held < request.Amount) throw new ArgumentException("DepositInsufficient");
+            if ((await DepositAsync(applicationId, invoice.ReaderId)).Free < request.Amount) throw new ArgumentException("DepositInsufficient");
         }
         else if (!await db.Rows<ReaderPaymentTypeEntity>(applicationId).AnyAsync(x => x.Id == request.PaymentTypeId && x.IsActive))
             throw new ArgumentException(PaymentTypeNotFound);
@@ -160,40 +159,35 @@ public class ReaderFinanceService(SLibraryDbContext db) : IReaderFinanceService
     public Task<List<ReaderFinanceTransactionEntity>> ListDepositTransactionsAsync(Guid applicationId, Guid readerId) =>
         DepositRows(applicationId, readerId).OrderByDescending(x => x.Audit.CreatedAt).ToListAsync();
 
-    public async Task<ReaderFinanceTransactionEntity> TopUpDepositAsync(Guid applicationId, Guid readerId, ReaderDepositTopUpRequest request, Guid userId) =>
-        await MoveDepositAsync(applicationId, readerId, FinanceTransactionKind.DepositTopUp, request, userId, decimal.MaxValue);
+    public Task<ReaderFinanceTransactionEntity> TopUpDepositAsync(Guid applicationId, Guid readerId, ReaderDepositTopUpRequest request, Guid userId) =>
+        MoveDepositAsync(applicationId, readerId, FinanceTransactionKind.DepositTopUp, request, userId, _ => decimal.MaxValue);
 
-    public async Task<ReaderFinanceTransactionEntity> HoldDepositAsync(Guid applicationId, Guid readerId, ReaderDepositHoldRequest request, Guid userId)
-    {
-        var (balance, held) = await DepositAsync(applicationId, readerId);
-        return await MoveDepositAsync(applicationId, readerId, FinanceTransactionKind.DepositHold, request, userId, balance - held);
-    }
+    public Task<ReaderFinanceTransactionEntity> HoldDepositAsync(Guid applicationId, Guid readerId, ReaderDepositHoldRequest request, Guid userId) =>
+        MoveDepositAsync(applicationId, readerId, FinanceTransactionKind.DepositHold, request, userId, deposit => deposit.Free);
 
-    public async Task<ReaderFinanceTransactionEntity> ReleaseDepositAsync(Guid applicationId, Guid readerId, ReaderDepositReleaseRequest request, Guid userId) =>
-        await MoveDepositAsync(applicationId, readerId, FinanceTransactionKind.DepositRelease, request, userId,
-            (await DepositAsync(applicationId, readerId)).Held);
+    public Task<ReaderFinanceTransactionEntity> ReleaseDepositAsync(Guid applicationId, Guid readerId, ReaderDepositReleaseRequest request, Guid userId) =>
+        MoveDepositAsync(applicationId, readerId, FinanceTransactionKind.DepositRelease, request, userId, deposit => deposit.Held);
 
-    public async Task<ReaderFinanceTransactionEntity> RefundDepositAsync(Guid applicationId, Guid readerId, ReaderDepositRefundRequest request, Guid userId)
-    {
-        var (balance, held) = await DepositAsync(applicationId, readerId);
-        return await MoveDepositAsync(applicationId, readerId, FinanceTransactionKind.DepositRefund, request, userId, balance - held);
-    }
+    public Task<ReaderFinanceTransactionEntity> RefundDepositAsync(Guid applicationId, Guid readerId, ReaderDepositRefundRequest request, Guid userId) =>
+        MoveDepositAsync(applicationId, readerId, FinanceTransactionKind.DepositRefund, request, userId, deposit => deposit.Free);
 
+    /// <summary>Moves an amount of the deposit, no more than the limit the deposit allows.</summary>
     private async Task<ReaderFinanceTransactionEntity> MoveDepositAsync(Guid applicationId, Guid readerId, FinanceTransactionKind kind,
-        ReaderDepositRequest request, Guid userId, decimal limit) =>
-        request.Amount > 0 && request.Amount <= limit
+        ReaderDepositRequest request, Guid userId, Func<(decimal Balance, decimal Held, decimal Free), decimal> limit) =>
+        request.Amount > 0 && request.Amount <= limit(await DepositAsync(applicationId, readerId))
             ? await AddTransactionAsync(applicationId, readerId, kind, request.Amount, request.Note, userId)
             : throw new ArgumentException("AmountExceedsDeposit");
 
     private IQueryable<ReaderFinanceTransactionEntity> DepositRows(Guid applicationId, Guid readerId) =>
         db.Rows<ReaderFinanceTransactionEntity>(applicationId).Where(x => x.ReaderId == readerId && (x.InvoiceId == null || x.FromDeposit));
 
-    private async Task<(decimal Balance, decimal Held)> DepositAsync(Guid applicationId, Guid readerId)
+    private async Task<(decimal Balance, decimal Held, decimal Free)> DepositAsync(Guid applicationId, Guid readerId)
     {
         var rows = await DepositRows(applicationId, readerId).Where(x => !x.IsVoided).ToListAsync();
         decimal Sum(FinanceTransactionKind kind) => rows.Where(x => x.Kind == kind).Sum(x => x.Amount);
-        return (Sum(FinanceTransactionKind.DepositTopUp) - Sum(FinanceTransactionKind.DepositRefund) - Sum(FinanceTransactionKind.Payment),
-            Sum(FinanceTransactionKind.DepositHold) - Sum(FinanceTransactionKind.DepositRelease));
+        var balance = Sum(FinanceTransactionKind.DepositTopUp) - Sum(FinanceTransactionKind.DepositRefund) - Sum(FinanceTransactionKind.Payment);
+        var held = Sum(FinanceTransactionKind.DepositHold) - Sum(FinanceTransactionKind.DepositRelease);
+        return (balance, held, balance - held);
     }
 
     private Task<ReaderFinanceTransactionEntity> AddTransactionAsync(Guid applicationId, Guid readerId, FinanceTransactionKind kind,

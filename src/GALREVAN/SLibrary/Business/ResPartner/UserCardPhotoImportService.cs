@@ -94,7 +94,6 @@ namespace GALREVAN.SLibrary.Business.ResPartner.UserCard.PhotoImport
             await db.SaveChangesAsync();
         }
 
-        /// <summary>Drops the batch, its rows and its archive.</summary>
         public async Task CancelAsync(Guid applicationId, Guid batchId)
         {
             var batch = await GetAsync(applicationId, batchId);

@@ -70,7 +70,6 @@ namespace GALREVAN.SLibrary.Business.ResPartner.UserCard
             db.Rows<UserCardEntity>(applicationId).Where(x => query.Status == null || x.Status == query.Status)
                 .WhereKeyword(query.Keyword, x => x.Code, x => x.FullName).OrderBy(x => x.Code).ToPaginationAsync(query);
 
-        /// <summary>Creates the card, or updates the one with the model's Id; a code is the application's once.</summary>
         public async Task<UserCardEntity> SaveAsync(Guid applicationId, UserCardRequestModel model, RequestUser actor)
         {
             if (string.IsNullOrWhiteSpace(model.Code) ||

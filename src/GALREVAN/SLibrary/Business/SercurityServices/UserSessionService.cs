@@ -49,36 +49,25 @@ public class UserSessionService(SLibraryDbContext db, IConfiguration configurati
     private TimeSpan Duration => TimeSpan.FromSeconds(configuration.GetValue("Session:DurationSeconds", 1800));
     private int WarningSeconds => configuration.GetValue("Session:WarningSeconds", 120);
 
-    public async Task<UserSessionResult> ValidateAsync(Guid applicationId, Guid userId, Guid sessionId, CancellationToken cancellationToken)
-    {
-        return (await LoadAsync(applicationId, userId, sessionId, cancellationToken)).Item2;
-    }
+    public async Task<UserSessionResult> ValidateAsync(Guid applicationId, Guid userId, Guid sessionId, CancellationToken cancellationToken) =>
+        Describe(await LoadAsync(applicationId, userId, sessionId, cancellationToken));
 
     public async Task<UserSessionResult> ResetAsync(Guid applicationId, Guid userId, Guid sessionId, CancellationToken cancellationToken)
     {
-        var (row, result) = await LoadAsync(applicationId, userId, sessionId, cancellationToken);
-        if (result.Status != UserSessionStatus.Warning) return result;
+        var row = await LoadAsync(applicationId, userId, sessionId, cancellationToken);
+        var current = Describe(row);
+        if (current.Status != UserSessionStatus.Warning) return current;
         row.ExpiresAt = DateTime.UtcNow + Duration;
         await db.SaveChangesAsync(cancellationToken);
-        var renewed = Describe(row);
-        renewed.Succeeded = true;
-        return renewed;
+        return Describe(row, true);
     }
 
-    private async Task<(UserSessionEntity, UserSessionResult)> LoadAsync(Guid applicationId, Guid userId, Guid sessionId,
-        CancellationToken cancellationToken)
-    {
-        var row = await db.Rows<UserSessionEntity>(applicationId)
-            .FirstOrDefaultAsync(x => x.UserId == userId && x.SessionId == sessionId, cancellationToken);
-        if (row == null)
-        {
-            row = new UserSessionEntity { UserId = userId, SessionId = sessionId, ExpiresAt = DateTime.UtcNow + Duration };
-            await db.InsertAsync(applicationId, row, cancellationToken: cancellationToken);
-        }
-        return (row, Describe(row));
-    }
+    private async Task<UserSessionEntity> LoadAsync(Guid applicationId, Guid userId, Guid sessionId, CancellationToken cancellationToken) =>
+        await db.Rows<UserSessionEntity>(applicationId).FirstOrDefaultAsync(x => x.UserId == userId && x.SessionId == sessionId, cancellationToken)
+        ?? await db.InsertAsync(applicationId, new UserSessionEntity { UserId = userId, SessionId = sessionId, ExpiresAt = DateTime.UtcNow + Duration },
+            cancellationToken: cancellationToken);
 
-    private UserSessionResult Describe(UserSessionEntity row)
+    private UserSessionResult Describe(UserSessionEntity row, bool succeeded = false)
     {
         var now = DateTime.UtcNow;
         var status = row.LoggedOut ? UserSessionStatus.AutoLoggedOut
@@ -87,6 +76,7 @@ public class UserSessionService(SLibraryDbContext db, IConfiguration configurati
             : UserSessionStatus.Active;
         return new UserSessionResult
         {
+            Succeeded = succeeded,
             Status = status,
             Session = new UserSessionResponse
             {

@@ -58,7 +58,6 @@ namespace GALREVAN.SLibrary.Business.Node.FilenetRecord
                 ? await db.InsertAsync(applicationId, new FilenetRecordEntity().Fill(model), actor.UserId)
                 : await db.UpdateAsync((await GetByIdAsync(applicationId, model.Id)).Fill(model), actor.UserId);
 
-        /// <summary>Deletes the records and their places in collections.</summary>
         public async Task<bool> DeleteAsync(Guid applicationId, Guid[] ids, RequestUser actor)
         {
             db.RemoveRange(await db.Rows<CollectionNodeMapEntity>(applicationId).Where(x => ids.Contains(x.NodeId)).ToListAsync());
@@ -75,7 +74,6 @@ namespace GALREVAN.SLibrary.Business.Node.FilenetRecord
 
 namespace GALREVAN.SLibrary.Business
 {
-    /// <summary>Finds records by a keyword in any of their text fields.</summary>
     public interface ILibraryRecordSearchService
     {
         Task<List<LibraryFilenetRecordSearchDocument>> ListAllAsync(Guid applicationId, FileSearchQueryModel query);

@@ -25,7 +25,6 @@ namespace GALREVAN.SLibrary.Business.Node.Variant.Models
         public string Code { get; set; }
         /// <summary>The record, or for serial issues the "serial-issue" node, that this is a copy of.</summary>
         public Guid NodeId { get; set; }
-        /// <summary>The library the copy stands in.</summary>
         public Guid? LibraryId { get; set; }
         public decimal Price { get; set; }
     }

@@ -60,7 +60,6 @@ namespace GALREVAN.SLibrary.Business.Order.SerialOrders.Model
 
     public class SerialOrderFilterModel : SerialSubscriptionFilterModel;
 
-    /// <summary>The issue (line item) to publish.</summary>
     public class SerialIssueConfirmRequest
     {
         public Guid Id { get; set; }
