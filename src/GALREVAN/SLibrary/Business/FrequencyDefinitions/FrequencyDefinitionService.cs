@@ -1,8 +1,6 @@
 using GALREVAN.SLibrary.Business.FrequencyDefinitions.Model;
 using GALREVAN.SLibrary.Entities;
 using GALREVAN.SLibrary.Entities.FrequencyDefinitions;
-using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Common;
 
 namespace GALREVAN.SLibrary.Business.FrequencyDefinitions.Model
 {
@@ -36,15 +34,7 @@ namespace GALREVAN.SLibrary.Business.FrequencyDefinitions.Model
 
 namespace GALREVAN.SLibrary.Business.FrequencyDefinitions.Service
 {
-    public interface IFrequencyDefinitionService
-    {
-        Task<List<FrequencyDefinitionEntity>> GetAllAsync(Guid applicationId, CancellationToken cancellationToken);
-        Task<Pagination<FrequencyDefinitionEntity>> FilterAsync(Guid applicationId, FrequencyDefinitionQueryModel query, CancellationToken cancellationToken);
-        Task<FrequencyDefinitionEntity> GetByIdAsync(Guid applicationId, Guid id, CancellationToken cancellationToken);
-        Task<FrequencyDefinitionEntity> CreateAsync(Guid applicationId, FrequencyDefinitionModel model, RequestUser actor, CancellationToken cancellationToken);
-        Task<FrequencyDefinitionEntity> UpdateAsync(Guid applicationId, Guid id, FrequencyDefinitionModel model, RequestUser actor, CancellationToken cancellationToken);
-        Task DeleteAsync(Guid applicationId, Guid id, RequestUser actor, CancellationToken cancellationToken);
-    }
+    public interface IFrequencyDefinitionService : ITenantCrudService<FrequencyDefinitionEntity, FrequencyDefinitionModel, FrequencyDefinitionQueryModel>;
 
     public class FrequencyDefinitionService(SLibraryDbContext db)
         : TenantCrudService<FrequencyDefinitionEntity, FrequencyDefinitionModel, FrequencyDefinitionQueryModel>(

@@ -1,8 +1,6 @@
 using GALREVAN.SLibrary.Business.NumberingPatterns.Model;
 using GALREVAN.SLibrary.Entities;
 using GALREVAN.SLibrary.Entities.NumberingPatterns;
-using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Common;
 
 namespace GALREVAN.SLibrary.Business.NumberingPatterns.Model
 {
@@ -20,15 +18,8 @@ namespace GALREVAN.SLibrary.Business.NumberingPatterns.Model
 
 namespace GALREVAN.SLibrary.Business.NumberingPatterns.Service
 {
-    public interface INumberingPatternService
+    public interface INumberingPatternService : ITenantCrudService<NumberingPatternEntity, NumberingPatternModel, NumberingPatternQueryModel>
     {
-        Task<List<NumberingPatternEntity>> GetAllAsync(Guid applicationId, CancellationToken cancellationToken);
-        Task<Pagination<NumberingPatternEntity>> FilterAsync(Guid applicationId, NumberingPatternQueryModel query, CancellationToken cancellationToken);
-        Task<NumberingPatternEntity> GetByIdAsync(Guid applicationId, Guid id, CancellationToken cancellationToken);
-        Task<NumberingPatternEntity> CreateAsync(Guid applicationId, NumberingPatternModel model, RequestUser actor, CancellationToken cancellationToken);
-        Task<NumberingPatternEntity> UpdateAsync(Guid applicationId, Guid id, NumberingPatternModel model, RequestUser actor, CancellationToken cancellationToken);
-        Task DeleteAsync(Guid applicationId, Guid id, RequestUser actor, CancellationToken cancellationToken);
-
         /// <summary>Hands out the pattern's next <paramref name="count"/> codes and moves its next number on.</summary>
         Task<List<string>> TakeCodesAsync(Guid applicationId, Guid id, int count, CancellationToken cancellationToken);
     }
