@@ -96,13 +96,18 @@ public static class TenantStore
         return row;
     }
 
-    /// <summary>Deletes the application's rows with these ids; one that is not there is refused.</summary>
-    public static async Task RemoveAsync<T>(this DbContext db, Guid applicationId, ICollection<Guid> ids, string notFound,
+    /// <summary>The application's rows with these ids; one that is not there is refused.</summary>
+    public static async Task<List<T>> FindAllAsync<T>(this DbContext db, Guid applicationId, ICollection<Guid> ids, string notFound,
         CancellationToken cancellationToken = default) where T : class, ITenantEntity
     {
         var rows = await db.Rows<T>(applicationId).Where(x => ids.Contains(x.Id)).ToListAsync(cancellationToken);
-        if (rows.Count != ids.Distinct().Count()) throw new ArgumentException(notFound);
-        db.RemoveRange(rows);
+        return rows.Count == ids.Distinct().Count() ? rows : throw new ArgumentException(notFound);
+    }
+
+    public static async Task RemoveAsync<T>(this DbContext db, Guid applicationId, ICollection<Guid> ids, string notFound,
+        CancellationToken cancellationToken = default) where T : class, ITenantEntity
+    {
+        db.RemoveRange(await db.FindAllAsync<T>(applicationId, ids, notFound, cancellationToken));
         await db.SaveChangesAsync(cancellationToken);
     }
 

@@ -96,10 +96,8 @@ namespace GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes
         public async Task<int> AddNodesToCollectionAsync(Guid applicationId, Guid collectionId, List<Guid> nodeIds, RequestUser actor)
         {
             var mapped = await (await Mappings(applicationId, collectionId)).Select(x => x.NodeId).ToListAsync();
-            var ids = nodeIds.Distinct().ToList();
-            if (await db.Rows<FilenetRecordEntity>(applicationId).CountAsync(x => ids.Contains(x.Id)) != ids.Count)
-                throw new ArgumentException("NodeNotFound");
-            var added = ids.Except(mapped).Select(id => new CollectionNodeMapEntity
+            await db.FindAllAsync<FilenetRecordEntity>(applicationId, nodeIds, "NodeNotFound");
+            var added = nodeIds.Distinct().Except(mapped).Select(id => new CollectionNodeMapEntity
             {
                 Id = Guid.NewGuid(), ApplicationId = applicationId, CollectionId = collectionId, NodeId = id,
                 CreatedBy = actor.UserId, CreatedAt = DateTime.UtcNow

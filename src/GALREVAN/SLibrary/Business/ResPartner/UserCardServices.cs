@@ -91,9 +91,7 @@ namespace GALREVAN.SLibrary.Business.ResPartner.UserCard
         /// <summary>Pays, for each card, all its reader still owes, through the reader-finance payment rules.</summary>
         public async Task<List<UserCardDebtPaymentModel>> BatchPayDebtAsync(Guid applicationId, UserCardBatchPaymentRequestModel model, RequestUser actor)
         {
-            var ids = model.UserCardIds.Distinct().ToList();
-            var cards = await db.Rows<UserCardEntity>(applicationId).Where(x => ids.Contains(x.Id)).ToListAsync();
-            if (cards.Count != ids.Count) throw new ArgumentException(NotFound);
+            var cards = await db.FindAllAsync<UserCardEntity>(applicationId, model.UserCardIds, NotFound);
             var result = new List<UserCardDebtPaymentModel>();
             foreach (var card in cards)
             {

@@ -95,11 +95,9 @@ namespace GALREVAN.SLibrary.Business.UserCardGroup
         public async Task<UserCardGroupDetailResponseModel> AddMembersAsync(Guid applicationId, Guid id, UserCardGroupMembersRequestModel model)
         {
             await db.FindOrThrowAsync<UserCardGroupEntity>(applicationId, id, NotFound);
-            var ids = model.UserCardIds.Distinct().ToList();
-            if (await db.Rows<UserCardEntity>(applicationId).CountAsync(x => ids.Contains(x.Id)) != ids.Count)
-                throw new ArgumentException("UserCardNotFound");
+            await db.FindAllAsync<UserCardEntity>(applicationId, model.UserCardIds, "UserCardNotFound");
             var present = await Members(applicationId, id).Select(x => x.UserCardId).ToListAsync();
-            db.AddRange(ids.Except(present).Select(card => new UserCardGroupMemberEntity
+            db.AddRange(model.UserCardIds.Distinct().Except(present).Select(card => new UserCardGroupMemberEntity
             {
                 Id = Guid.NewGuid(), ApplicationId = applicationId, GroupId = id, UserCardId = card
             }));
