@@ -95,13 +95,9 @@ namespace GALREVAN.FileManagementService.Business
             return result;
         }
 
-        public Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query)
-        {
-            var types = query?.Types ?? [];
-            return Nodes(applicationId)
-                .Where(x => (query.Type == null || x.Type == query.Type) && (types.Count == 0 || types.Contains(x.Type)))
+        public Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query) =>
+            Nodes(applicationId).Where(x => query.Type == null || x.Type == query.Type)
                 .OrderByDescending(x => x.CreatedAt).ToPaginationAsync(query);
-        }
 
         public async Task<NodeEntity> CreateAsync(Guid applicationId, NodeEntity node)
         {

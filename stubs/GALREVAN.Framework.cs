@@ -5,11 +5,9 @@ using System.Text;
 using GALREVAN.Framework.ApiUtils.Responses;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Framework.Business;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Logging;
 
 namespace GALREVAN.Framework.Business
 {

@@ -4,7 +4,6 @@ using System.Security.Claims;
 using System.Text;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Framework.Business;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;

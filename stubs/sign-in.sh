@@ -1,7 +1,6 @@
 #!/usr/bin/env bash
 # Stand-in for the sign-in service: prints a bearer token for a run by hand, signed HS256 with the Jwt
 # settings of src/appsettings.json (environment variables Jwt__Key, Jwt__Issuer, Jwt__Audience win).
-# Usage: stubs/sign-in.sh APPLICATION_ID USER_ID [ROLE ...]   (perm:NAME adds a "permission" claim)
 set -euo pipefail
 [ $# -ge 2 ] || { echo "usage: $0 APPLICATION_ID USER_ID [ROLE ...] (perm:NAME for a permission)" >&2; exit 2; }
 settings="$(dirname "$0")/../src/appsettings.json"

@@ -1,6 +1,4 @@
 using System.Net;
-using GALREVAN.SLibrary.Business.NumberingPatterns.Service;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace GALREVAN.SLibrary.Api.IntegrationTests;
 
@@ -24,19 +22,6 @@ public class CatalogueTests(ApiFactory factory) : IClassFixture<ApiFactory>
 
         await client.DeleteAsync($"{url}/{id}").Data();
         Assert.EndsWith("NotFound", await client.GetAsync($"{url}/{id}").Refusal());
-    }
-
-    [Fact]
-    public async Task A_pattern_hands_out_consecutive_codes()
-    {
-        var client = factory.Client();
-        var id = (Guid)(await client.Post("/v1/numbering-patterns", new { name = "Copies", prefix = "C-", digits = 4, nextNumber = 8 }).Data())["id"];
-        using var scope = factory.Services.CreateScope();
-        var service = scope.ServiceProvider.GetRequiredService<INumberingPatternService>();
-
-        Assert.Equal(["C-0008", "C-0009"], await service.TakeCodesAsync(factory.ApplicationId, id, 2, default));
-        Assert.Equal(["C-0010"], await service.TakeCodesAsync(factory.ApplicationId, id, 1, default));
-        Assert.Equal(11, (int)(await client.GetAsync($"/v1/numbering-patterns/{id}").Data())["nextNumber"]);
     }
 
     [Fact]

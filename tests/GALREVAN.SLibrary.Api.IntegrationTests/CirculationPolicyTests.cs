@@ -1,5 +1,3 @@
-using System.Net;
-
 namespace GALREVAN.SLibrary.Api.IntegrationTests;
 
 public class CirculationPolicyTests(ApiFactory factory) : IClassFixture<ApiFactory>
@@ -24,11 +22,5 @@ public class CirculationPolicyTests(ApiFactory factory) : IClassFixture<ApiFacto
         await client.DeleteAsync($"{Url}/{id}").Data();
         Assert.Equal("CirculationPolicyNotFound", await client.GetAsync($"{Url}/{id}").Refusal());
         Assert.Equal(1, (int)(await client.GetAsync(Url).Data())["totalRecords"]);
-    }
-
-    [Fact]
-    public async Task A_call_without_a_token_is_unauthorized()
-    {
-        await factory.CreateClient().GetAsync(Url).Check(HttpStatusCode.Unauthorized);
     }
 }

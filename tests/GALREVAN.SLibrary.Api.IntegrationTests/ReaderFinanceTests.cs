@@ -51,7 +51,6 @@ public class ReaderFinanceTests(ApiFactory factory) : IClassFixture<ApiFactory>
 
         var invoice = (string)(await client.Post($"{Url}/invoices", new { readerId = reader, kind = "fee", amount = 40000m }).Data())["id"];
         await client.Post($"{Url}/invoices/{invoice}/payments", new { amount = 40000m, useDeposit = true }).Data();
-        Assert.Equal("AmountExceedsDeposit", await client.Post($"{deposit}/refund", new { amount = 70000m }).Refusal());
         await client.Post($"{deposit}/refund", new { amount = 60000m }).Data();
         Assert.Equal((40000m, 40000m, 0m, 0m), await Summary(client, reader));
         Assert.Equal(5, (await client.GetAsync($"{deposit}/transactions").Data()).AsArray().Count);

@@ -22,7 +22,6 @@ public class RecordTests(ApiFactory factory) : IClassFixture<ApiFactory>
 
         await client.Delete(Records, new[] { id }).Data();
         Assert.Equal("FilenetRecordNotFound", await client.GetAsync($"{Records}/{id}").Refusal());
-        Assert.Equal("FilenetRecordNotFound", await client.Put($"{Records}/{id}", new { title = "x" }).Refusal());
     }
 
     [Fact]

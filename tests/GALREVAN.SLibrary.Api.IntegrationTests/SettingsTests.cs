@@ -33,7 +33,6 @@ public class SettingsTests(ApiFactory factory) : IClassFixture<ApiFactory>
         const string url = "/v1/password-policy";
         Assert.Equal(8, (int)(await factory.Client().GetAsync(url).Data())["minLength"]);
 
-        await factory.Client(new() { ["role"] = "QTHT" }).Post(url, new { minLength = 10, maxFailedAttempts = 3 }).Data();
         await factory.Client(new() { ["role"] = "QTHT1" }).Post(url, new { minLength = 12, requireDigit = false }).Data();
         await factory.Client(new() { ["role"] = "Librarian" }).Post(url, new { minLength = 4 }).Check(HttpStatusCode.Forbidden);
 

@@ -27,8 +27,6 @@ namespace GALREVAN.SLibrary.Entities.CollectionManager
         public Guid ApplicationId { get; set; }
         public Guid CollectionId { get; set; }
         public Guid NodeId { get; set; }
-        public Guid? CreatedBy { get; set; }
-        public DateTime CreatedAt { get; set; }
     }
 }
 

@@ -7,6 +7,4 @@ public class UserSessionEntity : ITenantEntity
     public Guid UserId { get; set; }
     public Guid SessionId { get; set; }
     public DateTime ExpiresAt { get; set; }
-    /// <summary>Closed for the user, whatever its expiry.</summary>
-    public bool LoggedOut { get; set; }
 }

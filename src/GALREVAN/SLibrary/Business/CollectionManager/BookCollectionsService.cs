@@ -99,8 +99,7 @@ namespace GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes
             await db.FindAllAsync<FilenetRecordEntity>(applicationId, nodeIds, "NodeNotFound");
             var added = nodeIds.Distinct().Except(mapped).Select(id => new CollectionNodeMapEntity
             {
-                Id = Guid.NewGuid(), ApplicationId = applicationId, CollectionId = collectionId, NodeId = id,
-                CreatedBy = actor.UserId, CreatedAt = DateTime.UtcNow
+                Id = Guid.NewGuid(), ApplicationId = applicationId, CollectionId = collectionId, NodeId = id
             }).ToList();
             db.AddRange(added);
             await db.SaveChangesAsync();

@@ -70,8 +70,7 @@ public class UserSessionService(SLibraryDbContext db, IConfiguration configurati
     private UserSessionResult Describe(UserSessionEntity row, bool succeeded = false)
     {
         var now = DateTime.UtcNow;
-        var status = row.LoggedOut ? UserSessionStatus.AutoLoggedOut
-            : now >= row.ExpiresAt ? UserSessionStatus.Expired
+        var status = now >= row.ExpiresAt ? UserSessionStatus.Expired
             : now >= row.ExpiresAt.AddSeconds(-WarningSeconds) ? UserSessionStatus.Warning
             : UserSessionStatus.Active;
         return new UserSessionResult

@@ -15,8 +15,7 @@ namespace GALREVAN.SLibrary.Business.Node.Variant.Models
     {
         OnShelf,
         OnLoan,
-        InTransit,
-        Lost
+        InTransit
     }
 
     /// <summary>One physical copy: its code (barcode and registration number) and the node it copies.</summary>

@@ -1,4 +1,3 @@
-using ClosedXML.Excel;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.Framework.Business;
