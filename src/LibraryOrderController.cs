@@ -177,8 +177,8 @@ public class LibraryOrderController : ApiControllerBase
     {
         return await ExecuteFunction(async (actor, applicationId) =>
         {
-            // The cut-off is the server's local clock, not UTC, so which line items change status
-            // depends on the host time zone.
+            // The cut-off is the server's local clock; the service compares it in UTC, as due
+            // dates are kept.
             var today = DateTime.Now;
             // The last argument is always false from this endpoint. Any status change is
             // attributed to the calling user's UserId.

@@ -5,9 +5,11 @@ using GALREVAN.FileManagementService.StorageProviders.Business;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Identity.Business.Authentication;
 using GALREVAN.OrderService.Business;
+using GALREVAN.SLibrary.Apis.Controllers;
 using GALREVAN.SLibrary.Entities;
 using Hangfire;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 
@@ -38,8 +40,8 @@ foreach (var type in typeof(Program).Assembly.GetTypes().Where(t =>
         services.AddScoped(contract, provider => provider.GetRequiredService(type));
 }
 
-// Enums travel as their names.
-services.AddControllers().AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));
+// Enums travel as their names; an empty body binds as null.
+services.AddControllers(options => options.AllowEmptyInputInBodyModelBinding = true).AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 services.AddApiVersioning(options =>
 {
     options.ApiVersionReader = new UrlSegmentApiVersionReader();
@@ -70,5 +72,11 @@ using (var scope = app.Services.CreateScope())
 
 app.UseAuthentication();
 app.UseAuthorization();
-app.MapControllers();
+// The reader-card photo import takes archives up to the 500 MB that its action allows.
+app.MapControllers().Add(endpoint =>
+{
+    if (endpoint.DisplayName?.Contains($"{nameof(UserCardController)}.{nameof(UserCardController.ValidatePhotoImportAsync)} ") != true) return;
+    endpoint.Metadata.Add(new RequestSizeLimitAttribute(524288000));
+    endpoint.Metadata.Add(new RequestFormLimitsAttribute { MultipartBodyLengthLimit = 524288000 });
+});
 app.Run();

@@ -45,6 +45,12 @@ public class ApiFactory : WebApplicationFactory<Program>
     }
 }
 
+/// <summary>The program behind Kestrel on a free loopback port, so the server's request limits hold.</summary>
+public class KestrelApiFactory : ApiFactory
+{
+    public KestrelApiFactory() => UseKestrel(options => options.Listen(IPAddress.Loopback, 0));
+}
+
 public static class Http
 {
     /// <summary>The response's "data" after checking its status (the body shows when it differs).</summary>

@@ -52,6 +52,8 @@ public class CardImportAndGroupTests(ApiFactory factory) : IClassFixture<ApiFact
         var left = await client.Post($"{members}/remove", new { userCardIds = new[] { first } }).Data();
         Assert.Equal(second, (string)left["members"].AsArray().Single()["id"]);
         Assert.Equal(1, (int)(await client.GetAsync("/v1/user-card-groups?keyword=10A").Data())["content"][0]["memberCount"]);
+        await client.Delete("/v1/user-cards", new[] { second }).Data();
+        Assert.Equal(0, (int)(await client.GetAsync("/v1/user-card-groups?keyword=10A").Data())["content"][0]["memberCount"]);
 
         await client.Post("/v1/user-card-groups/delete", new { ids = new[] { group } }).Data();
         Assert.Equal(0, (int)(await client.GetAsync("/v1/user-card-groups").Data())["totalRecords"]);

@@ -38,7 +38,7 @@ public class FolderDownloadTests(ApiFactory factory) : IClassFixture<ApiFactory>
         var sub = Node("Tài liệu", NodeTypeEnum.Folder, root);
         var subSub = Node("Lưu trữ", NodeTypeEnum.Folder, sub);
         await Seed(root, sub, subSub, Node("a.txt", NodeTypeEnum.File, root, "top"),
-            Node("b.txt", NodeTypeEnum.File, sub, "middle"), Node("c.txt", NodeTypeEnum.File, subSub, "bottom"));
+            Node("Ghi chú 1.txt", NodeTypeEnum.File, sub, "middle"), Node("c.txt", NodeTypeEnum.File, subSub, "bottom"));
 
         var response = await factory.Client().GetAsync($"/v1/folder/download/{root.Id}");
         Assert.Equal("Ho-so.zip", response.Content.Headers.ContentDisposition?.FileName);
@@ -46,7 +46,7 @@ public class FolderDownloadTests(ApiFactory factory) : IClassFixture<ApiFactory>
         var entries = zip.Entries.ToDictionary(e => e.FullName, e => new StreamReader(e.Open()).ReadToEnd());
         Assert.Equal(new Dictionary<string, string>
         {
-            ["a.txt"] = "top", ["Tai-lieu/b.txt"] = "middle", ["Tai-lieu/Luu-tru/c.txt"] = "bottom"
+            ["a.txt"] = "top", ["Tai-lieu/Ghichu1.txt"] = "middle", ["Tai-lieu/Luu-tru/c.txt"] = "bottom"
         }, entries);
     }
 

@@ -50,7 +50,18 @@ public class LoanTests(ApiFactory factory) : IClassFixture<ApiFactory>
         var client = factory.Client();
         var policy = await client.Policy(loanDays: 0);
         var lent = await client.Post($"{Url}/process/line-items", new { command = "borrow", customerId = "c", variantCodes = await client.Copies("LN-4"), circulationPolicyId = policy }).Data();
-        var changed = (await client.PatchAsync($"{Url}/lineitems", null).Data()).AsArray();
-        Assert.Equal("overdue", (string)changed.Single(x => (string)x["id"] == (string)lent[0]["id"])["status"]);
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/New_York"); // a host west of UTC
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var changed = (await client.PatchAsync($"{Url}/lineitems", null).Data()).AsArray();
+            Assert.Equal("overdue", (string)changed.Single(x => (string)x["id"] == (string)lent[0]["id"])["status"]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 }

@@ -41,5 +41,12 @@ public class SerialSubscriptionTests(ApiFactory factory) : IClassFixture<ApiFact
         Assert.Equal(2, (int)(await client.Post("/v1/serial-subscription/filter", new { }).Data())["totalRecords"]);
         await client.Delete("/v2/serial-subscription/many", new[] { created["id"], other["id"] }).Data();
         Assert.Equal(0, (int)(await client.Post("/v2/serial-subscription/filter", new { }).Data())["totalRecords"]);
+
+        var monthly = (string)(await client.Post("/v1/frequency-definitions", new { name = "Monthly", unit = "Month", interval = 1 }).Data())["id"];
+        var months = (await client.Post("/v2/serial-subscription", new
+        {
+            code = "TC", title = "Tạp chí", frequencyDefinitionId = monthly, startDate = new DateTime(2026, 1, 31), endDate = new DateTime(2026, 4, 30)
+        }).Data())["lineItems"].AsArray().Select(x => ((DateTime)x["expectedDate"]).Day);
+        Assert.Equal([31, 28, 31, 30], months);
     }
 }

@@ -28,7 +28,7 @@ public class TransferTests(ApiFactory factory) : IClassFixture<ApiFactory>
         Assert.Equal(1, (int)(await client.Post($"{Url}/orders", new { libraryId = branch, status = "Received" }).Data())["totalRecords"]);
 
         var back = (string)(await client.Post($"{Url}/dispatch", new { sourceLibraryId = branch, destinationLibraryId = home, variantIds = ids[..1] }).Data())["id"];
-        Assert.Equal(back, (string)(await client.Post($"{Url}/return-orders", new { }).Data())["content"][0]["id"]);
+        Assert.Equal(back, (string)(await client.PostAsync($"{Url}/return-orders", new StringContent("", null, "application/json")).Data())["content"][0]["id"]);
         await client.Post($"{Url}/return-orders/receive", new { transferOrderId = back, variantIds = ids[..1] }).Data();
         var stock = await client.GetAsync("/v1/stock-quant/by-lot/T-1").Data();
         Assert.Equal((home.ToString(), 1), ((string)stock["libraryId"], (int)stock["quantity"]));

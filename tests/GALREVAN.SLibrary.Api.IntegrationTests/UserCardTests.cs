@@ -6,7 +6,7 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace GALREVAN.SLibrary.Api.IntegrationTests;
 
-public class UserCardTests(ApiFactory factory) : IClassFixture<ApiFactory>
+public class UserCardTests(KestrelApiFactory factory) : IClassFixture<KestrelApiFactory>
 {
     private const string Url = "/v1/user-cards";
 
@@ -51,6 +51,13 @@ public class UserCardTests(ApiFactory factory) : IClassFixture<ApiFactory>
         var paid = (await client.Post($"{Url}/batch-pay-debt", new { userCardIds = readers, paymentTypeId = cash }).Data()).AsArray();
         Assert.All(paid, x => Assert.Equal(20000m, (decimal)x["paid"]));
         Assert.Equal(0m, (decimal)(await client.GetAsync($"/v1/readers/{readers[1]}/financial-summary").Data())["totalDue"]);
+
+        var saver = (Guid)(await client.Post(Url, new { code = "4002", fullName = "Ký quỹ" }).Data())["id"];
+        await client.Post($"/v1/reader-finance/deposits/{saver}/top-up", new { amount = 50000m }).Data();
+        foreach (var amount in new[] { 40000m, 30000m })
+            await client.Post("/v1/reader-finance/invoices", new { readerId = saver, kind = "fine", amount }).Data();
+        Assert.Equal("DepositInsufficient", await client.Post($"{Url}/batch-pay-debt", new { userCardIds = new[] { saver }, useDeposit = true }).Refusal());
+        Assert.Equal(0m, (decimal)(await client.GetAsync($"/v1/readers/{saver}/financial-summary").Data())["totalPaid"]);
     }
 
     [Fact]
@@ -76,5 +83,6 @@ public class UserCardTests(ApiFactory factory) : IClassFixture<ApiFactory>
         using var report = new XLWorkbook(new MemoryStream(await client.GetByteArrayAsync($"{Url}/photo-import/{batch["id"]}/result-report")));
         Assert.Equal("Đã nhập", report.Worksheet(1).Cell(2, 3).GetString());
         Assert.StartsWith("Tệp tải lên", await client.PostAsync($"{Url}/photo-import/validate", Http.Upload("photos.txt", [1, 2])).Refusal());
+        await client.PostAsync($"{Url}/photo-import/validate", Http.Upload("large.zip", new byte[35 << 20])).Data();
     }
 }

@@ -133,9 +133,8 @@ namespace GALREVAN.SLibrary.AdminApis.Controllers
                         await content.CopyToAsync(destinationStream);
                     }
                     // The recursive call fills childDir, so deeper levels land inside this folder;
-                    // it also writes folder's direct files into childDir again, under the level's
-                    // own naming.
-                    await CreateChildFolderAndFile(childDir, folder.Id, folders, files);
+                    // it is given the files without folder's own, which were written just above.
+                    await CreateChildFolderAndFile(childDir, folder.Id, folders, files.Where(x => x.ParentId != folder.Id));
                 }
             }
         }

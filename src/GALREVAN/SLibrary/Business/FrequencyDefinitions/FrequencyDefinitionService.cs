@@ -19,13 +19,13 @@ namespace GALREVAN.SLibrary.Business.FrequencyDefinitions.Model
         public FrequencyUnit Unit { get; set; }
         public int Interval { get; set; } = 1;
 
-        /// <summary>The date of the issue after the one at <paramref name="date"/>.</summary>
-        public DateTime Next(DateTime date) => Unit switch
+        /// <summary>The date of the issue <paramref name="count"/> issues after the one at <paramref name="date"/>.</summary>
+        public DateTime Next(DateTime date, int count) => Unit switch
         {
-            FrequencyUnit.Day => date.AddDays(Interval),
-            FrequencyUnit.Week => date.AddDays(7 * Interval),
-            FrequencyUnit.Month => date.AddMonths(Interval),
-            _ => date.AddYears(Interval)
+            FrequencyUnit.Day => date.AddDays(Interval * count),
+            FrequencyUnit.Week => date.AddDays(7 * Interval * count),
+            FrequencyUnit.Month => date.AddMonths(Interval * count),
+            _ => date.AddYears(Interval * count)
         };
     }
 

@@ -202,7 +202,7 @@ namespace GALREVAN.SLibrary.Business.StatusChangeSchedule
     {
         public async Task<List<OrderLineItemEntity>> PatchUpdateStatusLineItemAsync(Guid applicationId, DateTime now, Guid userId, bool dryRun)
         {
-            var late = await db.LineItems(applicationId).Where(x => x.Status == LoanStatus.Borrowing && x.DueAt < now).ToListAsync();
+            var late = await db.LineItems(applicationId).Where(x => x.Status == LoanStatus.Borrowing && x.DueAt < now.ToUniversalTime()).ToListAsync();
             late.ForEach(item => item.Touch(new RequestUser { UserId = userId }, LoanStatus.Overdue));
             if (!dryRun) await db.SaveChangesAsync();
             return late;

@@ -88,9 +88,10 @@ namespace GALREVAN.SLibrary.Business.ResPartner.UserCard
             return true;
         }
 
-        /// <summary>Pays, for each card, all its reader still owes, through the reader-finance payment rules.</summary>
+        /// <summary>Pays, for each card, all its reader still owes, through the reader-finance payment rules; all or nothing.</summary>
         public async Task<List<UserCardDebtPaymentModel>> BatchPayDebtAsync(Guid applicationId, UserCardBatchPaymentRequestModel model, RequestUser actor)
         {
+            await using var transaction = await db.Database.BeginTransactionAsync();
             var cards = await db.FindAllAsync<UserCardEntity>(applicationId, model.UserCardIds, NotFound);
             var result = new List<UserCardDebtPaymentModel>();
             foreach (var card in cards)
@@ -105,6 +106,7 @@ namespace GALREVAN.SLibrary.Business.ResPartner.UserCard
                 }
                 result.Add(paid);
             }
+            await transaction.CommitAsync();
             return result;
         }
     }

@@ -62,8 +62,9 @@ namespace GALREVAN.SLibrary.Business.UserCardGroup
             var page = await db.Rows<UserCardGroupEntity>(applicationId).WhereKeyword(query.Keyword, x => x.Name, x => x.Description)
                 .OrderBy(x => x.Name).ToPaginationAsync(query);
             var content = new List<UserCardGroupDetailResponseModel>();
+            var cards = db.Rows<UserCardEntity>(applicationId).Select(x => x.Id);
             foreach (var group in page.Content)
-                content.Add(Describe(group, await Members(applicationId, group.Id).CountAsync()));
+                content.Add(Describe(group, await Members(applicationId, group.Id).CountAsync(x => cards.Contains(x.UserCardId))));
             return new UserCardGroupListResponseModel { Content = content, TotalRecords = page.TotalRecords };
         }
 

@@ -99,7 +99,7 @@ namespace GALREVAN.SLibrary.Business.Order.SerialSubscriptions.Service
             if (frequency.Interval < 1) throw new ArgumentException("FrequencyInvalid");
             var subscription = new SerialSubscriptionEntity().Fill(model);
             subscription.LineItems = [];
-            for (var date = model.StartDate; date <= model.EndDate; date = frequency.Next(date))
+            for (var date = model.StartDate; date <= model.EndDate; date = frequency.Next(model.StartDate, subscription.LineItems.Count))
                 subscription.LineItems.Add(new SerialSubscriptionLineItem
                 {
                     ApplicationId = applicationId, IssueNumber = subscription.LineItems.Count + 1, ExpectedDate = date
