@@ -5,11 +5,9 @@ using GALREVAN.FileManagementService.StorageProviders.Business;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Identity.Business.Authentication;
 using GALREVAN.OrderService.Business;
-using GALREVAN.SLibrary.Apis.Controllers;
 using GALREVAN.SLibrary.Entities;
 using Hangfire;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
-using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 
@@ -72,11 +70,5 @@ using (var scope = app.Services.CreateScope())
 
 app.UseAuthentication();
 app.UseAuthorization();
-// The reader-card photo import takes archives up to the 500 MB that its action allows.
-app.MapControllers().Add(endpoint =>
-{
-    if (endpoint.DisplayName?.Contains($"{nameof(UserCardController)}.{nameof(UserCardController.ValidatePhotoImportAsync)} ") != true) return;
-    endpoint.Metadata.Add(new RequestSizeLimitAttribute(524288000));
-    endpoint.Metadata.Add(new RequestFormLimitsAttribute { MultipartBodyLengthLimit = 524288000 });
-});
+app.MapControllers();
 app.Run();

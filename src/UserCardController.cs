@@ -89,6 +89,8 @@ namespace GALREVAN.SLibrary.Apis.Controllers
         /// batchId.
         /// </summary>
         [HttpPost("photo-import/validate")]
+        [RequestSizeLimit(524288000)]
+        [RequestFormLimits(MultipartBodyLengthLimit = 524288000)]
         [Consumes("multipart/form-data")]
         public async Task<IActionResult> ValidatePhotoImportAsync([FromForm] IFormFile file)
         {
