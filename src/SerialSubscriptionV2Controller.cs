@@ -168,7 +168,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
         }
         
         [HttpDelete("many")]
-        public async Task<IActionResult> DeleteManySerialSubscription([FromBody] List<Guid> ids, [FromRoute] Guid applicationId = default)
+        public async Task<IActionResult> DeleteManySerialSubscription([FromBody] List<Guid> ids, [FromQuery] Guid applicationId = default)
         {
             var res = await this.ExecuteFunction(async (actor, appId) =>
             {

@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GALREVAN.SLibrary.Api.IntegrationTests;
 
-public class FolderDownloadTests(ApiFactory factory) : IClassFixture<ApiFactory>
+public class FolderDownloadTests(KestrelApiFactory factory) : IClassFixture<KestrelApiFactory>
 {
     private NodeEntity Node(string name, NodeTypeEnum type, NodeEntity parent, string content = null)
     {
@@ -48,6 +48,16 @@ public class FolderDownloadTests(ApiFactory factory) : IClassFixture<ApiFactory>
         {
             ["a.txt"] = "top", ["Tai-lieu/Ghichu1.txt"] = "middle", ["Tai-lieu/Luu-tru/c.txt"] = "bottom"
         }, entries);
+    }
+
+    [Fact]
+    public async Task Folders_of_one_name_download_at_once_apart()
+    {
+        var roots = Enumerable.Range(0, 20).Select(_ => Node("Chung", NodeTypeEnum.Folder, null)).ToArray();
+        await Seed([.. roots, .. roots.Select(r => Node($"{r.Id}.txt", NodeTypeEnum.File, r, "x"))]);
+        var client = factory.Client();
+        var zips = await Task.WhenAll(roots.Select(r => client.GetStreamAsync($"/v1/folder/download/{r.Id}")));
+        Assert.All(roots.Zip(zips), x => Assert.Equal([$"{x.First.Id}.txt"], new ZipArchive(x.Second).Entries.Select(e => e.FullName)));
     }
 
     [Fact]

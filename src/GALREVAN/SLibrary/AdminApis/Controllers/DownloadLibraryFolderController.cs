@@ -43,11 +43,10 @@ namespace GALREVAN.SLibrary.AdminApis.Controllers
                 {
                     throw new ArgumentException("NodeNotFound");
                 }
-                // The same cleaned name is used for the temp directory and the download name, e.g.
-                // "Hồ sơ" becomes "Ho-so" if RemoveVietnameseSign strips the marks, giving
-                // "Ho-so.zip".
+                // The cleaned name, e.g. "Hồ sơ" as "Ho-so", names the download "Ho-so.zip" and,
+                // with a unique suffix, the temp directory of this request alone.
                 var existName = Utils.RemoveVietnameseSign(node.Name).Replace(" ", "-");
-                var tempDir = CombineWithinBase(Path.GetTempPath(), existName);
+                var tempDir = CombineWithinBase(Path.GetTempPath(), existName) + "-" + Guid.NewGuid();
                 Directory.CreateDirectory(tempDir);
                 // The archive is written beside tempDir, not inside it, so CreateFromDirectory
                 // never tries to include its own output.
@@ -92,8 +91,8 @@ namespace GALREVAN.SLibrary.AdminApis.Controllers
                     System.IO.File.Delete(tempArchive);
                     Directory.Delete(tempDir, true);
                     _logger.LogError("Download folder failed: " + ex, Array.Empty<object>());
-                    // On failure the error is logged and null is returned from the delegate.
-                    return null;
+                    // On failure the error is logged and thrown on, so the client gets an error.
+                    throw;
                 }
             });
             return result;
@@ -129,7 +128,7 @@ namespace GALREVAN.SLibrary.AdminApis.Controllers
                         // Subfolder file names also pass through RemoveSpecialCharacters, unlike
                         // the level's direct files and folder names.
                         using var destinationStream = new FileStream(CombineWithinBase(childDir, Utils.RemoveVietnameseSign(Utils.RemoveSpecialCharacters(child.Name))), FileMode.Create, FileAccess.Write);
-                        var content =await _storageProvider.GetFileContentStreamAsync(this.ConvertNodeToFile(child));
+                        using var content =await _storageProvider.GetFileContentStreamAsync(this.ConvertNodeToFile(child));
                         await content.CopyToAsync(destinationStream);
                     }
                     // The recursive call fills childDir, so deeper levels land inside this folder;
