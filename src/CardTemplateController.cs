@@ -25,70 +25,63 @@ public sealed class CardTemplateController : ApiControllerBase
     [HttpGet]
     public async Task<IActionResult> ListAsync()
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             return await _cardTemplateService.ListAsync(applicationId ?? user.ApplicationId);
         });
-        return result;
     }
 
     [HttpGet("{templateId:guid}")]
     public async Task<IActionResult> GetByIdAsync(Guid templateId)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             return await _cardTemplateService.GetByIdAsync(applicationId ?? user.ApplicationId, templateId);
         });
-        return result;
     }
 
     [HttpPost]
     public async Task<IActionResult> CreateAsync([FromBody] CardTemplateRequestModel model)
     {
-        var result = await ExecuteFunction(async (actor, applicationId) =>
+        return await ExecuteFunction(async (actor, applicationId) =>
         {
             return await _cardTemplateService.SaveAsync(applicationId ?? actor.ApplicationId, templateId: null, model, actor);
         });
-        return result;
     }
 
     [HttpPut("{templateId:guid}")]
     public async Task<IActionResult> UpdateAsync(Guid templateId, [FromBody] CardTemplateRequestModel model)
     {
-        var result = await ExecuteFunction(async (actor, applicationId) =>
+        return await ExecuteFunction(async (actor, applicationId) =>
         {
             return await _cardTemplateService.SaveAsync(applicationId ?? actor.ApplicationId, templateId, model, actor);
         });
-        return result;
     }
 
     [HttpPost("{templateId:guid}/publish")]
     public async Task<IActionResult> PublishAsync(Guid templateId)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             return await _cardTemplateService.PublishAsync(applicationId ?? user.ApplicationId, templateId);
         });
-        return result;
     }
 
     [HttpPost("{templateId:guid}/unpublish")]
     public async Task<IActionResult> UnpublishAsync(Guid templateId)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             return await _cardTemplateService.UnpublishAsync(applicationId ?? user.ApplicationId, templateId);
         });
-        return result;
     }
 
     [HttpPost("{templateId:guid}/archive")]
     public async Task<IActionResult> ArchiveAsync(Guid templateId)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             return await _cardTemplateService.ArchiveAsync(applicationId ?? user.ApplicationId, templateId);
         });
-        return result;
     }
 }

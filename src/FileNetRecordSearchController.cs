@@ -48,8 +48,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                 queryModel.CurrentPage = 1;
                 queryModel.PageSize = 20;
 
-                var result = await _libraryRecordSearchService.ListAllAsync(realAppId, queryModel);
-                return result;
+                return await _libraryRecordSearchService.ListAllAsync(realAppId, queryModel);
             });
         }
     }

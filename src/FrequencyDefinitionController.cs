@@ -32,9 +32,8 @@ public sealed class FrequencyDefinitionController : ApiControllerBase
     {
         // An explicit application id from ExecuteFunction takes precedence; only when it is null
         // does the call fall back to the caller's own ApplicationId.
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
             await _service.GetAllAsync(applicationId ?? user.ApplicationId, cancellationToken));
-        return result;
     }
 
     /// <summary>
@@ -44,17 +43,15 @@ public sealed class FrequencyDefinitionController : ApiControllerBase
     [HttpPost("filter")]
     public async Task<IActionResult> FilterAsync([FromBody] FrequencyDefinitionQueryModel queryModel, CancellationToken cancellationToken)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
             await _service.FilterAsync(applicationId ?? user.ApplicationId, queryModel, cancellationToken));
-        return result;
     }
 
     [HttpGet("{id}")]
     public async Task<IActionResult> GetByIdAsync(Guid id, CancellationToken cancellationToken)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
             await _service.GetByIdAsync(applicationId ?? user.ApplicationId, id, cancellationToken));
-        return result;
     }
 
     [HttpPost]
@@ -62,17 +59,15 @@ public sealed class FrequencyDefinitionController : ApiControllerBase
     {
         // The caller is passed to the service as the actor on every write, unlike the reads, which
         // pass only the application id.
-        var result = await ExecuteFunction(async (actor, applicationId) =>
+        return await ExecuteFunction(async (actor, applicationId) =>
             await _service.CreateAsync(applicationId ?? actor.ApplicationId, model, actor, cancellationToken));
-        return result;
     }
 
     [HttpPut("{id}")]
     public async Task<IActionResult> UpdateAsync(Guid id, [FromBody] FrequencyDefinitionModel model, CancellationToken cancellationToken)
     {
-        var result = await ExecuteFunction(async (actor, applicationId) =>
+        return await ExecuteFunction(async (actor, applicationId) =>
             await _service.UpdateAsync(applicationId ?? actor.ApplicationId, id, model, actor, cancellationToken));
-        return result;
     }
 
     [HttpDelete("{id}")]
@@ -80,11 +75,10 @@ public sealed class FrequencyDefinitionController : ApiControllerBase
     {
         // The service delete returns no value, so the lambda returns true to give ExecuteFunction
         // a result to wrap.
-        var result = await ExecuteFunction(async (actor, applicationId) =>
+        return await ExecuteFunction(async (actor, applicationId) =>
         {
             await _service.DeleteAsync(applicationId ?? actor.ApplicationId, id, actor, cancellationToken);
             return true;
         });
-        return result;
     }
 }

@@ -27,38 +27,35 @@ public class InterLibraryTransferController : ApiControllerBase
     {
         // The resolved application id and the caller are both passed on, so eligibility is decided
         // per application and per user.
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             var appId = applicationId ?? user.ApplicationId;
             // A missing or null body falls back to an empty query model, so the service never
             // receives null for this query.
             return await _transferService.GetEligibleVariantsAsync(appId, query ?? new EligibleVariantQueryModel(), user);
         });
-        return result;
     }
 
     [HttpPost("dispatch")]
     public async Task<IActionResult> DispatchTransferAsync([FromBody] DispatchTransferRequestModel request)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             var appId = applicationId ?? user.ApplicationId;
             // Dispatch, receive and return-receive pass the request as bound, with no null
             // fallback like the query endpoints use.
             return await _transferService.DispatchTransferAsync(appId, request, user);
         });
-        return result;
     }
 
     [HttpPost("receive")]
     public async Task<IActionResult> ReceiveTransferAsync([FromBody] ReceiveTransferRequestModel request)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             var appId = applicationId ?? user.ApplicationId;
             return await _transferService.ReceiveTransferAsync(appId, request, user);
         });
-        return result;
     }
 
     /// <summary>
@@ -68,12 +65,11 @@ public class InterLibraryTransferController : ApiControllerBase
     [HttpPost("receive-v2")]
     public async Task<IActionResult> ReceiveTransferV2Async([FromBody] ReceiveTransferV2RequestModel request)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             var appId = applicationId ?? user.ApplicationId;
             return await _transferService.ReceiveTransferV2Async(appId, request, user);
         });
-        return result;
     }
 
     [HttpPost("orders")]
@@ -81,33 +77,30 @@ public class InterLibraryTransferController : ApiControllerBase
     {
         // Transfer-order and return-order listings also swap a null body for an empty query model
         // before calling the service.
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             var appId = applicationId ?? user.ApplicationId;
             return await _transferService.GetTransferOrdersAsync(appId, query ?? new TransferOrderQueryModel(), user);
         });
-        return result;
     }
 
     [HttpPost("return-orders")]
     public async Task<IActionResult> GetReturnOrdersAsync([FromBody] ReturnOrderQueryModel query)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             var appId = applicationId ?? user.ApplicationId;
             return await _transferService.GetReturnOrdersAsync(appId, query ?? new ReturnOrderQueryModel(), user);
         });
-        return result;
     }
 
     [HttpPost("return-orders/receive")]
     public async Task<IActionResult> ReceiveReturnOrderAsync([FromBody] ReceiveReturnOrderRequestModel request)
     {
-        var result = await ExecuteFunction(async (user, applicationId) =>
+        return await ExecuteFunction(async (user, applicationId) =>
         {
             var appId = applicationId ?? user.ApplicationId;
             return await _transferService.ReceiveReturnOrderAsync(appId, request, user);
         });
-        return result;
     }
 }

@@ -27,8 +27,7 @@ public class LibraryDashboardController : ApiControllerBase
     {
         // An explicit application id wins; the caller's own ApplicationId is used only when none
         // is given.
-        var result = await ExecuteFunction(async (user, appId) =>
+        return await ExecuteFunction(async (user, appId) =>
             await _dashboardService.GetSummaryAsync(appId ?? user.ApplicationId, refresh));
-        return result;
     }
 }

@@ -93,9 +93,8 @@ public class LibraryOrderController : ApiControllerBase
     {
         // Neither lineItemId nor circulationPolicyId is checked here. A missing query value binds
         // to Guid.Empty and is passed on unchanged.
-        var result = await ExecuteFunction(async (user, appId) =>
+        return await ExecuteFunction(async (user, appId) =>
             await renewalService.GetInfoAsync(appId ?? user.ApplicationId, lineItemId, circulationPolicyId));
-        return result;
     }
 
     /// <summary>
@@ -159,8 +158,7 @@ public class LibraryOrderController : ApiControllerBase
             // the first page of 20 items. Setting these fields throws if the body is null.
             queryModel.CurrentPage = 1;
             queryModel.PageSize = 20;
-            var response = await _orderLineItemRepository.ListAllAsync(applicationId, queryModel);
-            return response;
+            return await _orderLineItemRepository.ListAllAsync(applicationId, queryModel);
         });
     }
 
@@ -182,8 +180,7 @@ public class LibraryOrderController : ApiControllerBase
             var today = DateTime.Now;
             // The last argument is always false from this endpoint. Any status change is
             // attributed to the calling user's UserId.
-            var response = await _statusChangeLineItemsService.PatchUpdateStatusLineItemAsync(applicationId ?? actor.ApplicationId, today, actor.UserId, false);
-            return response;
+            return await _statusChangeLineItemsService.PatchUpdateStatusLineItemAsync(applicationId ?? actor.ApplicationId, today, actor.UserId, false);
         });
     }
 

@@ -51,11 +51,9 @@ public class PasswordPolicyController : ApiControllerBase
     {
         // The saving user's id is passed along with the model. This single POST both creates and
         // updates the policy.
-        var result = await ExecuteFunction(async (actor, appId) =>
+        return await ExecuteFunction(async (actor, appId) =>
             await _passwordPolicyService.SaveAsync(appId ?? actor.ApplicationId, actor.UserId, model)
         );
-
-        return result;
     }
 
     /// <summary>
@@ -66,12 +64,9 @@ public class PasswordPolicyController : ApiControllerBase
     {
         // Unlike the POST, reading the policy carries no role restriction beyond what the base
         // controller enforces.
-        var result = await ExecuteFunction(async (user, appId) =>
+        return await ExecuteFunction(async (user, appId) =>
         {
-            var response = await _passwordPolicyService.GetAsync(appId ?? user.ApplicationId, user.UserId);
-            return response;
+            return await _passwordPolicyService.GetAsync(appId ?? user.ApplicationId, user.UserId);
         });
-
-        return result;
     }
 }

@@ -83,10 +83,9 @@ namespace GALREVAN.SLibrary.Apis.Controllers
         {
             return await ExecuteFunction(async (user, applicationId) =>
             {
-                var result = await _service.ListAsync(applicationId ?? user.ApplicationId, query);
                 // ListAsync returns a tuple; it is unpacked so the response carries the page and
                 // the total count under named fields for paging.
-                var (list, totalRecord) = result;
+                var (list, totalRecord) = await _service.ListAsync(applicationId ?? user.ApplicationId, query);
                 return new { Data = list, TotalRecord = totalRecord };
             });
         }

@@ -39,7 +39,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
         public async Task<IActionResult> GetSerialOrders([FromBody] SerialOrderFilterModel model)
         {
             // The body is passed on unchanged; paging and filtering are left to the order service.
-            var res = await this.ExecuteFunction<Pagination<SerialOrderModel>>(async (actor, appId) =>
+            return await this.ExecuteFunction<Pagination<SerialOrderModel>>(async (actor, appId) =>
             {
                 // The application id supplied with the request wins; the caller's own application
                 // is used only when none was given.
@@ -50,14 +50,12 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     model,
                     actor);
             });
-
-            return res;
         }
 
         [HttpGet("{id:guid}")]
         public async Task<IActionResult> GetByIdAsync(Guid id)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
 
@@ -68,14 +66,12 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                         id,
                         actor);
             });
-
-            return res;
         }
 
         [HttpPost]
         public async Task<IActionResult> CreateAsync([FromBody] SerialOrderModel model)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
                 // The model goes to the service as bound from the body; no checks are made here.
@@ -84,8 +80,6 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     model,
                     actor);
             });
-
-            return res;
         }
 
         /// <summary>
@@ -95,7 +89,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
         [HttpPost("issues/publish")]
         public async Task<IActionResult> PublishIssueAsync([FromBody] SerialIssueConfirmRequest model)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
 
@@ -104,8 +98,6 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     model,
                     actor);
             });
-
-            return res;
         }
     }
 }

@@ -58,7 +58,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
         public async Task<IActionResult> GetSerialOrders([FromBody] SerialSubscriptionFilterModel model)
         {
 
-            var res = await this.ExecuteFunction<Pagination<SerialSubscriptionModel>>(async (actor, appId) =>
+            return await this.ExecuteFunction<Pagination<SerialSubscriptionModel>>(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
 
@@ -67,14 +67,12 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     model,
                     actor);
             });
-
-            return res;
         }
 
         [HttpPost("packaging")]
         public async Task<IActionResult> GetSerialIssuePackaged([FromBody] GALREVAN.FileManagementService.Models.NodeQueryModel model)
         {
-            var res = await this.ExecuteFunction<Pagination<NodeEntity>>(async (actor, appId) =>
+            return await this.ExecuteFunction<Pagination<NodeEntity>>(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
                 
@@ -96,14 +94,12 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                 // Returns raw file-service node entities, not subscription models.
                 return await _nodeService.GetAllAsync(applicationId, model);
             });
-
-            return res;
         }
         
         [HttpGet("{id:guid}")]
         public async Task<IActionResult> GetByIdAsync(Guid id)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
 
@@ -112,14 +108,12 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     id,
                     actor);
             });
-
-            return res;
         }
 
         [HttpPost]
         public async Task<IActionResult> CreateAsync([FromBody] SerialSubscriptionModel model)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
                 return await _serialSubscriptionService.CreateSerialSubscription(
@@ -127,8 +121,6 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     model,
                     actor);
             });
-
-            return res;
         }
         
         /// <summary>
@@ -138,7 +130,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
         [HttpPost("file-import/issues")]
         public async Task<IActionResult> ImportFileExcelAsync([FromForm] IFormFile file)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
                 
@@ -147,14 +139,12 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     file,
                     actor);
             });
-            
-            return res;
         }
 
         [HttpDelete("{id:guid}")]
         public async Task<IActionResult> DeleteAsync(Guid id)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
                 
@@ -163,14 +153,12 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     id,
                     actor);
             });
-            
-            return res;
         }
         
         [HttpDelete("many")]
         public async Task<IActionResult> DeleteManySerialSubscription([FromBody] List<Guid> ids, [FromQuery] Guid applicationId = default)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 // Picks an explicit non-empty application id first, then the request's id, then
                 // the caller's own; Guid.Empty counts as not given.
@@ -180,8 +168,6 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                 await _serialSubscriptionService.DeleteManySerialSubscription(targetApplicationId, ids, actor);
                 return true;
             });
-            
-            return res;
         }
         
         /// <summary>
@@ -190,7 +176,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
         [HttpPost("issue/publish")]
         public async Task<IActionResult> PublishIssueAsync([FromBody] SerialSubscriptionLineItem model)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
 
@@ -199,14 +185,12 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     model,
                     actor);
             });
-
-            return res;
         }
         
         [HttpPost("issues/publish")]
         public async Task<IActionResult> PublishIssuesAsync([FromBody] List<SerialSubscriptionLineItem> models)
         {
-            var res = await this.ExecuteFunction(async (actor, appId) =>
+            return await this.ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
 
@@ -217,8 +201,6 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                     models,
                     actor);
             });
-
-            return res;
         }
     }
 }

@@ -35,8 +35,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (user, applicationId) =>
             {
                 var appId = applicationId ?? user.ApplicationId;
-                var rs = await _stockQuantService.GetByLotIdAsync(appId, lotId);
-                return rs;
+                return await _stockQuantService.GetByLotIdAsync(appId, lotId);
             });
         }
 
@@ -46,8 +45,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (user, applicationId) =>
             {
                 var appId = applicationId ?? user.ApplicationId;
-                var rs = await _stockQuantService.GetByLotIdAsync(appId, lotId);
-                return rs;
+                return await _stockQuantService.GetByLotIdAsync(appId, lotId);
             });
         }
 
@@ -60,8 +58,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (user, applicationId) =>
             {
                 var appId = applicationId ?? user.ApplicationId;
-                var rs = await _stockQuantService.GetByLotIdAsync(appId, lotId);
-                return rs;
+                return await _stockQuantService.GetByLotIdAsync(appId, lotId);
             });
         }
     }

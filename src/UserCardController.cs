@@ -56,8 +56,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (user, appId) =>
             {
                 var applicationId = appId ?? user.ApplicationId;
-                var queryResult = await _userCardServices.FilterAsync(applicationId, model);
-                return queryResult;
+                return await _userCardServices.FilterAsync(applicationId, model);
             });
         }
 
@@ -67,8 +66,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
-                var modelResult = await _userCardServices.SaveAsync(applicationId, model, actor);
-                return modelResult;
+                return await _userCardServices.SaveAsync(applicationId, model, actor);
             });
         }
 
@@ -78,8 +76,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
-                var modelResult = await _userCardServices.BatchPayDebtAsync(applicationId, model, actor);
-                return modelResult;
+                return await _userCardServices.BatchPayDebtAsync(applicationId, model, actor);
             });
         }
 
@@ -174,8 +171,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
-                var response = await _userCardPhotoImportService.GetAsync(applicationId, batchId);
-                return response;
+                return await _userCardPhotoImportService.GetAsync(applicationId, batchId);
             });
         }
 
@@ -185,8 +181,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
-                var response = await _userCardPhotoImportService.GetDetailsAsync(applicationId, batchId);
-                return response;
+                return await _userCardPhotoImportService.GetDetailsAsync(applicationId, batchId);
             });
         }
 
@@ -210,8 +205,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (user, appId) =>
             {
                 var applicationId = appId ?? user.ApplicationId;
-                var modelResult = await _userCardServices.GetByIdAsync(applicationId, id);
-                return modelResult;
+                return await _userCardServices.GetByIdAsync(applicationId, id);
             });
         }
 
@@ -263,8 +257,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                 // CreateAsync, so this id is what ties the call to an existing card.
                 model.Id = id;
                 var applicationId = appId ?? actor.ApplicationId;
-                var modelResult = await _userCardServices.SaveAsync(applicationId, model, actor);
-                return modelResult;
+                return await _userCardServices.SaveAsync(applicationId, model, actor);
             });
         }
 
@@ -277,8 +270,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
             return await ExecuteFunction(async (actor, appId) =>
             {
                 var applicationId = appId ?? actor.ApplicationId;
-                var rs = await _userCardServices.DeleteAsync(applicationId, ids, actor);
-                return rs;
+                return await _userCardServices.DeleteAsync(applicationId, ids, actor);
             });
         }
     }

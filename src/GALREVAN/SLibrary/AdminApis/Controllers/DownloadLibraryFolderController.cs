@@ -35,7 +35,7 @@ namespace GALREVAN.SLibrary.AdminApis.Controllers
         [HttpGet("{id}")]
         public async Task<IActionResult> DownloadFolderAsync(Guid id)
         {
-            var result = await ExecuteFunction(async (user, applicationId) =>
+            return await ExecuteFunction(async (user, applicationId) =>
             {
                 var appId = applicationId ?? user.ApplicationId;
                 var node = await _nodeService.FindAsync(appId, id);
@@ -95,7 +95,6 @@ namespace GALREVAN.SLibrary.AdminApis.Controllers
                     throw;
                 }
             });
-            return result;
         }
         /// <summary>
         /// Writes the direct files of idRoot into rootPath, then for each direct subfolder creates
