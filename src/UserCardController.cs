@@ -108,7 +108,7 @@ namespace GALREVAN.SLibrary.Apis.Controllers
                 // 524288000 bytes = 500 × 1024 × 1024, the 500 MB limit named in the message.
                 if (file.Length > 524288000L)
                 {
-                    throw new ArgumentException($"Dung lượng tệp nén không được vượt quá 500 MB.");
+                    throw new ArgumentException("Dung lượng tệp nén không được vượt quá 500 MB.");
                 }
 
                 var storagePath = _configuration.GetValue<string>("FileSettings:StoragePath");

@@ -61,8 +61,8 @@ namespace GALREVAN.SLibrary.AdminApis.Controllers
                         // Undefined nodes are treated as folders so their children are still
                         // placed.
                         var rootFolders = nodes.Where(x => x.NodeTypeObj == NodeTypeEnum.Folder || x.NodeTypeObj == NodeTypeEnum.Undefined);
-                        var Files = nodes.Where(x => x.NodeTypeObj == NodeTypeEnum.File);
-                        await CreateChildFolderAndFile(tempDir, id, rootFolders, Files);
+                        var files = nodes.Where(x => x.NodeTypeObj == NodeTypeEnum.File);
+                        await CreateChildFolderAndFile(tempDir, id, rootFolders, files);
                     }
                     // Tạo file zip
                     ZipFile.CreateFromDirectory(tempDir, tempArchive);
@@ -90,7 +90,7 @@ namespace GALREVAN.SLibrary.AdminApis.Controllers
                     // created.
                     System.IO.File.Delete(tempArchive);
                     Directory.Delete(tempDir, true);
-                    _logger.LogError("Download folder failed: " + ex, Array.Empty<object>());
+                    _logger.LogError("Download folder failed: " + ex);
                     // On failure the error is logged and thrown on, so the client gets an error.
                     throw;
                 }
